@@ -1,0 +1,8 @@
+namespace ControllerTools.Common.Device
+{
+    public enum ConnectResultCode
+    {
+        Success = 0,
+        KeyValidationFailed = 1
+    }
+}

@@ -1,0 +1,10 @@
+using ControllerTools.Common.Device;
+
+namespace ControllerTools.Services
+{
+    public interface IDevicePollingService
+    {
+        bool InitiatePolling ();
+        bool CancelPolling ();
+    }
+}

@@ -1,0 +1,9 @@
+namespace ControllerTools.Common.Device
+{
+    public class ParameterVerifyFormatter : PacketFormatter
+    {
+        public override void CreatePacket(byte address)
+        {
+        }
+    }
+}

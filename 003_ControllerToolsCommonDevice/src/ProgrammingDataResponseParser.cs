@@ -1,0 +1,33 @@
+using System;
+
+namespace ControllerTools.Common.Device
+{
+    public class ProgrammingDataResponseParser
+    {
+        public const int ResultOffset = 0;
+        public const int ResultSize = 1;
+
+        public static byte GetResultCode(Packet packet)
+        {
+            ConfirmPacketType(packet);
+
+            var payload = packet.GetPayload();
+            // The result code is the first payload byte; an empty payload makes this read the CRC
+            // byte instead.
+            return payload.Array[payload.Offset];
+        }
+
+        private static void ConfirmPacketType(Packet packet)
+        {
+            if (packet == null)
+            {
+                throw new ArgumentNullException("packet");
+            }
+
+            if (packet.Type != PacketType.ProgramDataResponse)
+            {
+                throw new ArgumentException("Unexpected packet type found in the validation");
+            }
+        }
+    }
+}

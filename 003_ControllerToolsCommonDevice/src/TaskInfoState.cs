@@ -1,0 +1,11 @@
+namespace ControllerTools.Common.Device
+{
+    public enum TaskInfoState : byte
+    {
+        Running = 0,
+        Ready,
+        Blocked,
+        Suspended,
+        Deleted
+    }
+}

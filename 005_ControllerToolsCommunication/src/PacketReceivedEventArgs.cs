@@ -1,0 +1,18 @@
+using System;
+using ControllerTools.Common.Device;
+
+namespace ControllerTools.Communication
+{
+	/// <summary>
+	/// Wraps the received packet passed to packet event handlers.
+	/// </summary>
+	public class PacketReceivedEventArgs : EventArgs
+	{
+		public readonly ReceivedPacket ReceivedPacket;
+    
+		public PacketReceivedEventArgs(ReceivedPacket p)
+		{
+			ReceivedPacket = p;
+		}
+	}
+}

@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.Xml;
+using ControllerTools.Common;
+using NLog;
+using LogManager = NLog.LogManager;
+
+namespace ControllerTools.Parameters
+{
+    public class ParametersFileReader : IDisposable
+    {
+        private static readonly Logger Log = LogManager.GetLogger("ParametersFileReader");
+        private XmlDocument _document;
+        private ParameterFileHeaderData _header;
+        private List<ParameterFileUnit> _parameters;
+        private List<string> _messages;
+        private XmlNode _rootNode;
+        
+        
+        public bool Open(string filename)
+        {
+            _document = new XmlDocument();
+            _document.XmlResolver = null;
+            try
+            {
+                _document.Load(filename);
+            }
+            catch (System.IO.FileNotFoundException e)
+            {
+                Log.Debug(e, "File not found");
+                return false;
+            }
+            catch (XmlException e)
+            {
+                Log.Debug(e, "XML problem");
+                return false;
+            }
+
+            return true;
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Destructor style interface to close input stream
+        /// </summary>
+        public void Close()
+        {
+            _document = null;
+        }
+        
+        
+        public ParameterFileHeaderData GetHeader()
+        {
+            if (_header == null)
+            {
+                if (GetRootNode())
+                {
+                    _header = new ParameterFileHeaderData();
+                    ExtractHeader();
+                }
+            }
+
+            return _header;
+        }
+
+        public ParameterFile Read()
+        {
+            if (_header == null)
+            {
+                GetHeader();
+            }
+            
+            ExtractParameters();
+
+            var parameterFile = new ParameterFile
+                {
+                    Header = _header,
+                    Items = _parameters,
+                    Messages = _messages
+                };
+            
+            return parameterFile;
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _document = null;
+            }
+        }
+
+        /// <summary>
+        /// Locate the root node of the document, `parameters'
+        /// Verifies that the file is a valid file of this type
+        /// </summary>
+        /// <returns></returns>
+        private bool GetRootNode()
+        {
+            if (!_document.HasChildNodes)
+            {
+                return false;
+            }
+            
+            var list = _document.GetElementsByTagName("parameters");
+            
+            if (list.Count == 0)
+            {
+                return false;
+            }
+            
+            _rootNode = list[0];
+            if (_rootNode.LocalName != "parameters")
+            {
+                return false;
+            }
+            
+            return true;
+        }
+
+        private void ExtractHeader()
+        {
+            foreach (XmlAttribute attribute in _rootNode.Attributes)
+            {
+                switch (attribute.LocalName)
+                {
+                    case "name":
+                         _header.Name = attribute.Value;
+                        break;
+
+                    case "generated":
+                        DateTime dt;
+                        if (!DateTime.TryParse(attribute.Value, out dt))
+                        {
+                            throw new ControllerToolsException("Attempt to parse the generated attribute failed (not a valid DateTime)");
+                        }
+                        _header.Created = dt;
+                        break;
+
+                    case "configuration":
+                        Guid guid;
+                        if (!Guid.TryParse(attribute.Value, out guid))
+                        {
+                            throw new ControllerToolsException("Attempt to parse the signature attribute failed (not a valid Guid)");
+                        }
+                        _header.Signature = guid;
+                        break;
+
+                    default:
+                        break;
+                }
+            }
+        }
+        
+        private void ExtractParameters()
+        {
+            if (_parameters == null)
+            {
+                _parameters = new List<ParameterFileUnit>();
+            }
+            
+            _messages = new List<string>();
+            
+            if (_rootNode.HasChildNodes)
+            {
+                foreach (XmlElement node in _rootNode.ChildNodes)
+                {
+                    if (!node.HasAttribute("id"))
+                    {
+                        var nodeText = string.Empty;
+                        var textResult = node.OuterXml;
+                        if (textResult != null)
+                        {
+                            nodeText = textResult;
+                        }
+                        _messages.Add(string.Format("Could not process node due to missing id attribute: {0}", nodeText));
+                        continue;
+                    }
+                    
+                    var txt = node.InnerText;
+                    ushort id;
+                    if (!ushort.TryParse(node.Attributes["id"].Value, out id))
+                    {
+                        _messages.Add(string.Format("Failed to parse parameter id value: {0}", node.Attributes["id"].Value));
+                        continue;
+                    }
+
+                    var ifu = new ParameterFileUnit
+                    {
+                        Parameter = id, 
+                        Value = txt
+                    };
+
+                    _parameters.Add(ifu);
+                } // foreach
+            }
+        }
+    }
+}
