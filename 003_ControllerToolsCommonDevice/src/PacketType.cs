@@ -102,6 +102,9 @@ namespace ControllerTools.Common.Device
         public const Byte TaskInfoResponse = 39;
 
         [PacketTypeCode]
+        public const Byte CanMessageResponse = 40;
+
+        [PacketTypeCode]
         public const Byte ParameterExtendedReadRequest = 42;
         [PacketTypeCode]
         public const Byte ParameterExtendedReadResponse = 43;

@@ -89,7 +89,7 @@ namespace ControllerTools.Common.Device
                 throw new ArgumentNullException("packet");
             }
 
-            if (packet.Type != PacketType.PACKET_TYPE_RESPONSE_REPORT)
+            if (packet.Type != PacketType.TaskInfoResponse)
             {
                 throw new ArgumentException("Unexpected packet type found in the validation");
             }

@@ -26,7 +26,7 @@ namespace ControllerTools.Common.Parameters
         /// <summary>
         /// Gets/sets the parameter's named type
         /// </summary>
-        private Common.ParameterType parameterType;
+        private ParameterType parameterType;
 
         /// <summary>
         /// Gets/sets whether user is expected/allowed to update a parameter of this type
@@ -160,7 +160,7 @@ namespace ControllerTools.Common.Parameters
         /// <summary>
         /// Gets/sets the parameter's named type
         /// </summary>
-        public Common.ParameterType ParameterType
+        public ParameterType ParameterType
         {
             get { return parameterType; }
             set { parameterType = value; }

@@ -581,8 +581,8 @@ namespace ControllerTools.Common.Configuration
                             // under an ENUMERATION or "element" under a STRUCT; any other
                             // combination is rejected with the parameter id and name in the
                             // message.
-                            if ((type.Value != ParameterType.ENUMERATION || childNode.LocalName != "value") &&
-                               (type.Value != ParameterType.STRUCT || childNode.LocalName != StructParameterElementNode))
+                            if ((type.Value != ParameterType.Enumeration || childNode.LocalName != "value") &&
+                               (type.Value != ParameterType.Struct || childNode.LocalName != StructParameterElementNode))
                             { 
                                 throw new InvalidConfigurationException(string.Format("parameter {0}/{1} has unsupported child nodes {2}", id, name, childNode.LocalName), GetType().FullName);
                             }
@@ -595,23 +595,24 @@ namespace ControllerTools.Common.Configuration
             // replaced by a fresh BooleanParameterDescriptor with the same id and name, so any
             // state set on the first instance is dropped before the specifics are applied.
             descriptor = CreateDescriptorForType(type.Value, numericType, id.Value, name);
-            // STRUCT passes the child-node check above but has no case here, so a struct parameter
-            // reaches the default branch and is rejected as an unsupported type.
             switch (type)
             {
-                case ParameterType.BOOLEAN:
+                case ParameterType.Boolean:
                     descriptor = new BooleanParameterDescriptor(id.Value, name);
                     ParseParameterSpecifics((BooleanParameterDescriptor)descriptor, attributes);
                     break;
 
-                case ParameterType.NUMERIC:
+                case ParameterType.Numeric:
                     ParseParameterSpecifics((NumericParameterDescriptor)descriptor, attributes);
                     break;
-                case ParameterType.STRING:
+                case ParameterType.String:
                     ParseParameterSpecifics((StringParameterDescriptor)descriptor, attributes);
                     break;
-                case ParameterType.ENUMERATION:
+                case ParameterType.Enumeration:
                     ParseParameterSpecifics((EnumerationParameterDescriptor)descriptor, attributes, node);
+                    break;
+                case ParameterType.Struct:
+                    ParseParameterSpecifics((StructParameterDescriptor)descriptor, attributes, node);
                     break;
                 default:
                     throw new InvalidConfigurationException(string.Format("Unsupported parameter type {0}", type.ToString()), GetType().FullName);
@@ -652,7 +653,7 @@ namespace ControllerTools.Common.Configuration
             // try NumericParameterType next
             else if (Enum.TryParse(value, false, out tmpNumericType))
             {
-                retval = ParameterType.NUMERIC;
+                retval = ParameterType.Numeric;
                 numericParameterType = tmpNumericType;
                 Log.Debug("Numeric parameter type = {0}", numericParameterType);
             }
@@ -676,19 +677,22 @@ namespace ControllerTools.Common.Configuration
             ControllerParameterDescriptor descriptor = null;
             switch (type)
             {
-                case ParameterType.BOOLEAN:
+                case ParameterType.Boolean:
                     descriptor = new BooleanParameterDescriptor(id, name);
                     break;
-                case ParameterType.NUMERIC:
+                case ParameterType.Numeric:
                     // numericType must have a value whenever type is NUMERIC; parseParameterType
                     // only returns NUMERIC from the second branch, where it also sets the subtype.
                     descriptor = new NumericParameterDescriptor(numericType.Value, id, name);
                     break;
-                case ParameterType.STRING:
+                case ParameterType.String:
                     descriptor = new StringParameterDescriptor(id, name);
                     break;
-                case ParameterType.ENUMERATION:
+                case ParameterType.Enumeration:
                     descriptor = new EnumerationParameterDescriptor(id, name);
+                    break;
+                case ParameterType.Struct:
+                    descriptor = new StructParameterDescriptor(id, name);
                     break;
                 default:
                     throw new InvalidConfigurationException(string.Format("Unsupported parameter type {0}", type.ToString()), GetType().FullName);
@@ -904,7 +908,7 @@ namespace ControllerTools.Common.Configuration
                             description = childNode.InnerText;
                             break;
                         default:
-                            if (type.Value != ParameterType.ENUMERATION || childNode.LocalName != "value")
+                            if (type.Value != ParameterType.Enumeration || childNode.LocalName != "value")
                             {
                                 throw new InvalidConfigurationException(
                                     string.Format("Element {0} has unsupported child nodes {1}", name,
@@ -920,18 +924,18 @@ namespace ControllerTools.Common.Configuration
             descriptor = CreateDescriptorForType(type.Value, numericType, elementCount, name);
             switch (type)
             {
-                case ParameterType.BOOLEAN:
+                case ParameterType.Boolean:
                     descriptor = new BooleanParameterDescriptor(elementCount, name);
                     ParseParameterSpecifics((BooleanParameterDescriptor)descriptor, attributes);
                     break;
 
-                case ParameterType.NUMERIC:
+                case ParameterType.Numeric:
                     ParseParameterSpecifics((NumericParameterDescriptor)descriptor, attributes);
                     break;
-                case ParameterType.STRING:
+                case ParameterType.String:
                     ParseParameterSpecifics((StringParameterDescriptor)descriptor, attributes);
                     break;
-                case ParameterType.ENUMERATION:
+                case ParameterType.Enumeration:
                     ParseParameterSpecifics((EnumerationParameterDescriptor)descriptor, attributes, elementNode);
                     break;
                 default:
@@ -984,16 +988,16 @@ namespace ControllerTools.Common.Configuration
                     switch (descriptor.Size)
                     {
                         case 1:
-                            minParseDelegate = new ParseMinValueDelegate(descriptor.Signed ? ParseMinValueSigned8 : ParseMinValueUnsigned8);
+                            minParseDelegate = new ParseMinValueDelegate(descriptor.Signed ? (ParseMinValueDelegate)ParseMinValueSigned8 : ParseMinValueUnsigned8);
                             break;
                         case 2:
-                            minParseDelegate = new ParseMinValueDelegate(descriptor.Signed ? ParseMinValueSigned16 : ParseMinValueUnsigned16);
+                            minParseDelegate = new ParseMinValueDelegate(descriptor.Signed ? (ParseMinValueDelegate)ParseMinValueSigned16 : ParseMinValueUnsigned16);
                             break;
                         case 4:
-                            minParseDelegate = new ParseMinValueDelegate(descriptor.Signed ? ParseMinValueSigned32 : ParseMinValueUnsigned32);
+                            minParseDelegate = new ParseMinValueDelegate(descriptor.Signed ? (ParseMinValueDelegate)ParseMinValueSigned32 : ParseMinValueUnsigned32);
                             break;
                         case 8:
-                            minParseDelegate = new ParseMinValueDelegate(descriptor.Signed ? ParseMinValueSigned64 : ParseMinValueUnsigned64);
+                            minParseDelegate = new ParseMinValueDelegate(descriptor.Signed ? (ParseMinValueDelegate)ParseMinValueSigned64 : ParseMinValueUnsigned64);
                             break;
                         // Sizes other than 1, 2, 4 and 8 skip the limit entirely, and so does the
                         // maxValue branch below.
@@ -1014,16 +1018,16 @@ namespace ControllerTools.Common.Configuration
                     switch (descriptor.Size)
                     {
                         case 1:
-                            maxParseDelegate = new ParseMaxValueDelegate(descriptor.Signed ? ParseMaxValueSigned8 : ParseMaxValueUnsigned8);
+                            maxParseDelegate = new ParseMaxValueDelegate(descriptor.Signed ? (ParseMaxValueDelegate)ParseMaxValueSigned8 : ParseMaxValueUnsigned8);
                             break;
                         case 2:
-                            maxParseDelegate = new ParseMaxValueDelegate(descriptor.Signed ? ParseMaxValueSigned16 : ParseMaxValueUnsigned16);
+                            maxParseDelegate = new ParseMaxValueDelegate(descriptor.Signed ? (ParseMaxValueDelegate)ParseMaxValueSigned16 : ParseMaxValueUnsigned16);
                             break;
                         case 4:
-                            maxParseDelegate = new ParseMaxValueDelegate(descriptor.Signed ? ParseMaxValueSigned32 : ParseMaxValueUnsigned32);
+                            maxParseDelegate = new ParseMaxValueDelegate(descriptor.Signed ? (ParseMaxValueDelegate)ParseMaxValueSigned32 : ParseMaxValueUnsigned32);
                             break;
                         case 8:
-                            maxParseDelegate = new ParseMaxValueDelegate(descriptor.Signed ? ParseMaxValueSigned64 : ParseMaxValueUnsigned64);
+                            maxParseDelegate = new ParseMaxValueDelegate(descriptor.Signed ? (ParseMaxValueDelegate)ParseMaxValueSigned64 : ParseMaxValueUnsigned64);
                             break;
                         default:
                             // unsupported size, the max value is not parsed
