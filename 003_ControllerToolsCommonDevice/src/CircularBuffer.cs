@@ -119,7 +119,7 @@ namespace ControllerTools.Common.Device
 
         public byte Peek()
         {
-            if (Available == 0)
+            if (Count == 0)
             {
                 throw new InsufficientMemoryException("No bytes available in the queue.");
             }
@@ -181,7 +181,7 @@ namespace ControllerTools.Common.Device
 
         private byte[] InternalPeek(UInt16 count, Boolean advanceQueue = false)
         {
-            if (Available < count)
+            if (Count < count)
             {
                 throw new InsufficientMemoryException("Not enough bytes available in the queue.");
             }

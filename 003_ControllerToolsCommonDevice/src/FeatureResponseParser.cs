@@ -21,7 +21,7 @@ namespace ControllerTools.Common.Device
         public static UInt16 GetRequestedFeature(Packet packet)
         {
             ConfirmPacketType(packet);
-            var allData = packet.GetCompletePortion();
+            var allData = packet.GetPayload();
 
             return BitConverter.ToUInt16(allData.Array, allData.Offset + FeatureOffset);
         }
@@ -29,7 +29,7 @@ namespace ControllerTools.Common.Device
         public static byte GetSupportResult(Packet packet)
         {
             ConfirmPacketType(packet);
-            var allData = packet.GetCompletePortion();
+            var allData = packet.GetPayload();
 
             // The support byte is returned raw and its values are not interpreted here.
             return allData.Array[allData.Offset + SupportOffset];

@@ -20,7 +20,7 @@ namespace ControllerTools.Common.Device
 
             if (version == VersionFreeRTOS)
             {
-                return parseFreeRTOSTaskInfo(segment.Array, segment.Offset, segment.Count, segment.Offset + VersionSize);
+                return parseFreeRTOSTaskInfo(segment.Array, segment.Offset, segment.Offset + segment.Count, segment.Offset + VersionSize);
             }
             else
                 return new List<TaskInfo>();
