@@ -8,12 +8,7 @@ namespace ControllerTools.Tests
     {
         public static byte[] Bytes(byte type, byte address, params byte[] payload)
         {
-            var packet = new Packet(type);
-            packet.InitializeHeader(address);
-            packet.Append(payload);
-            packet.UpdateLength();
-            PacketCrc.ApplyCrc(packet);
-            return packet.GetCompletePortion().ToArray();
+            return ControllerSimulator.ControllerSimulator.Frame(type, address, payload);
         }
 
         public static Packet Received(byte type, byte address, params byte[] payload)

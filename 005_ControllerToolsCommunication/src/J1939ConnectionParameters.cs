@@ -1,3 +1,5 @@
+using ControllerTools.Common.Device;
+
 namespace ControllerTools.Communication
 {
   /// <summary>

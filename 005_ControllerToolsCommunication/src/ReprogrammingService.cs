@@ -540,9 +540,8 @@ namespace ControllerTools.Communication
                         ConnectResultCode result =
                             (ConnectResultCode) ConnectionResultParser.GetResult(lastReceivedPacket.Packet);
                         ConnectionResult = result;
-                        // A CRC failure here means the connect key was rejected, so it is reported
-                        // as key validation.
-                        if (ConnectionResult == ConnectResultCode.CrcFailed)
+                        // A rejected connect key is reported as key validation.
+                        if (ConnectionResult == ConnectResultCode.KeyValidationFailed)
                         {
                             ReprogrammingResult = ReprogrammingResultCode.FailedKeyValidation;
                         }
@@ -808,7 +807,7 @@ namespace ControllerTools.Communication
                                     case ProgramDoneResultCode.CrcFailed:
                                         ReprogrammingResult = ReprogrammingResultCode.FailedCrcFailed;
                                         break;
-                                    case ProgramDoneResultCode.WrongPlatform:
+                                    case ProgramDoneResultCode.HardwarePlatformWrong:
                                         ReprogrammingResult = ReprogrammingResultCode.FailedWrongPlatform;
                                         break;
                                 }

@@ -117,7 +117,7 @@ namespace ControllerTools.Communication
             PacketReceivedEventArgs args = new PacketReceivedEventArgs(receivedPacket);
             
             //Process if this is a device information response
-            if (receivedPacket.Packet.SourceAddress == Address && receivedPacket.Packet.Type == (uint)ControllerTools.Common.Device.PacketType.MultiFrameReadResponse)
+            if (receivedPacket.Packet.SourceAddress == Address && receivedPacket.Packet.Type == (uint)ControllerTools.Common.Device.PacketType.DeviceInfoResponse)
             {
                 Log.Debug("Slave {0} processing DeviceInfoResponse", Address);
                 ControllerInformation.SerialNumber = DeviceInfoUnpacker.GetSerialNumber(receivedPacket.Packet);

@@ -3,6 +3,7 @@ using ControllerTools.Common.Parameters;
 using System;
 
 using ControllerTools.Common;
+using ControllerTools.Common.Device;
 
 namespace ControllerTools.Communication
 {

@@ -247,6 +247,14 @@ namespace ControllerTools.Communication
         }
 
         /// <summary>
+        /// Reading on demand is not supported; the receiver polls the socket instead.
+        /// </summary>
+        public bool Read(byte[] data)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
         /// Sends the packet data to the device.
         /// </summary>
         /// <param name="data">The data that must be sent.</param>
@@ -405,7 +413,7 @@ namespace ControllerTools.Communication
 
             // Controller identity is refreshed only from Platform-type packets whose source is the
             // master address. All other packets pass straight to PacketReceived unchanged.
-            if (packet.Packet.SourceAddress == Address && packet.Packet.Type == (byte)PacketType.Platform)
+            if (packet.Packet.SourceAddress == Address && packet.Packet.Type == (byte)PacketType.DeviceInfoResponse)
             {
                 ControllerInformation.SlaveAddress = Address;
                 ControllerInformation.SerialNumber = DeviceInfoUnpacker.GetSerialNumber(packet.Packet);
@@ -542,7 +550,7 @@ namespace ControllerTools.Communication
                     // retries one byte further on. This lets the stream resynchronise after noise
                     // or a cut-off packet without losing a good packet that starts inside the bad
                     // bytes.
-                    if (Packet.Validate(tempBytes, ref packetLength) == false)
+                    if (Packet.Validate(tempBytes, out packetLength) == false)
                     {
                         // The packet was invalid, remove one byte from the buffer.
                         PacketLog.Warn("Dropping byte {0}", tempBytes[0].ToString("X2"));

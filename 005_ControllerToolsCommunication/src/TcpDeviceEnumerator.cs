@@ -30,10 +30,18 @@ namespace ControllerTools.Communication
         private readonly object _lock = new object();
 
         /// <summary>
-        /// The only default host is a single fixed address and port, and its packet events feed the
+        /// The default host is a single fixed address and port, and its packet events feed the
         /// discovered and sub-device lists.
         /// </summary>
         public TcpDeviceEnumerator(IDeviceRepository deviceRepository, IExecutionModel receiveExecutionModel)
+            : this(deviceRepository, receiveExecutionModel, IPAddress.Parse("192.168.5.1"), 2000)
+        {
+        }
+
+        /// <summary>
+        /// Looks for the host at the address and port given.
+        /// </summary>
+        public TcpDeviceEnumerator(IDeviceRepository deviceRepository, IExecutionModel receiveExecutionModel, IPAddress address, int port)
         {
             _deviceRepository = deviceRepository;
             _discoveredDevices = new List<IDeviceConnection>();
@@ -43,7 +51,7 @@ namespace ControllerTools.Communication
             //Add default host devices to be discovered
             _expectedDevices = new List<TcpDeviceConnection>()
             {
-                new TcpDeviceConnection(new PelsalixSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp), receiveExecutionModel, IPAddress.Parse("192.168.5.1"), 2000),
+                new TcpDeviceConnection(new PelsalixSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp), receiveExecutionModel, address, port),
             };
             _expectedDevices[0].PacketReceived += TcpDeviceEnumerator_PacketReceived;
             _expectedDevices[0].UnroutedPacketReceived += UnroutedPacketReceived;
@@ -91,7 +99,7 @@ namespace ControllerTools.Communication
                         continue;
                     //Send discovery request
                     expectedDevice.LockBus();
-                    Packet packet = new Packet(PacketType.DiscoveryRequest);
+                    Packet packet = new Packet(PacketType.DeviceInfoRequest);
                     packet.InitializeHeader();
                     packet.Append((byte)1);
                     packet.UpdateLength();                    

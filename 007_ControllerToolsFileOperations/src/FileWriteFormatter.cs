@@ -23,7 +23,7 @@ namespace ControllerTools.FileOperations
         public override void CreatePacket(byte address)
         {
             // Set the packet to our standard packet
-            Packet = new Packet((byte)PacketIdentifiers.I2C_DATA);
+            Packet = new Packet((byte)PacketType.FileWrite);
 
             // Initialize the packet header
             Packet.InitializeHeader(address);

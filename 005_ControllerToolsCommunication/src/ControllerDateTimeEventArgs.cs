@@ -1,0 +1,11 @@
+using System;
+
+namespace ControllerTools.Communication
+{
+  /// <summary>
+  /// The arguments of <see cref="ControllerDateTimeEventHandler"/>.
+  /// </summary>
+  public class ControllerDateTimeEventArgs : EventArgs
+  {
+  }
+}
