@@ -205,7 +205,7 @@ namespace ControllerTools.Communication
                 packet.Packet.Type == DebugPacketType)
             {
                 var msg = DebugMessageUnpacker.GetMessage(packet.Packet);
-                DebugMessageReceived?.Invoke(this, new DebugMessageReceivedEventArgs(EventLogLevel.UserInfo, msg));
+                DebugMessageReceived?.Invoke(this, new DebugMessageReceivedEventArgs(EventLogLevel.Information, msg));
             }
 
             PacketReceived?.Invoke(this, new PacketReceivedEventArgs(packet));
@@ -270,7 +270,7 @@ namespace ControllerTools.Communication
 
                     // On failure one byte is dropped and validation retries at the next offset,
                     // resynchronising on a packet boundary.
-                    if (!Packet.Validate(packetHeader, ref packetSize) )
+                    if (!Packet.Validate(packetHeader, out packetSize) )
                     {
                         byte discardedByte = packetHeader[0];
                         AddDiscardedData(discardedByte);
@@ -382,7 +382,7 @@ namespace ControllerTools.Communication
 				DebugMessageReceived?.Invoke(
 					this,
 					new DebugMessageReceivedEventArgs(
-						EventLogLevel.UserInfo,
+						EventLogLevel.Information,
 						debugString
 					)
 				);

@@ -38,7 +38,7 @@ namespace ControllerSimulator
         public int Port { get; private set; }
 
         /// <summary>The text line written on the wire when a client connects, as a controller's console does.</summary>
-        public const string Greeting = "Controller stand-in ready";
+        public const string Greeting = "boot INFO: Controller stand-in ready";
 
         public void Start(int port)
         {
