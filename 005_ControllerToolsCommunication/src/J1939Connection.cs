@@ -137,7 +137,7 @@ namespace ControllerTools.Communication
       } 
 
       //Check for device info
-      if (packet.Packet.Type == (byte)Packet.MessageTypes.DeviceInfoResponse)
+      if (packet.Packet.Type == (byte)PacketType.DeviceInfoResponse)
       {
         // Bus controllers sit behind no master, so the sub-device address is 0.
         ControllerInformation.SlaveAddress = (byte)0;
@@ -151,7 +151,7 @@ namespace ControllerTools.Communication
 
       PacketLog.Debug("Packet Received: {0}", packet.Packet.ToString());
 
-      if (packet.Packet.Type == (byte)Packet.MessageTypes.DebugMessage)
+      if (packet.Packet.Type == (byte)PacketType.DebugMessage)
       {
         var message = DebugMessageUnpacker.GetMessage(packet.Packet);
         if (DebugMessageReceived != null)

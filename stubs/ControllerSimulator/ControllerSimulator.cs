@@ -30,9 +30,16 @@ namespace ControllerSimulator
         private TcpListener _listener;
         private FileStream _openFile;
 
-        public ControllerSimulator(string folder)
+        private readonly byte? _j1939Address;
+
+        /// <summary>
+        /// With a J1939 address the controller is an ECU on that address: it answers packets
+        /// addressed to 0 or to that address as itself, and has no sub-device behind it.
+        /// </summary>
+        public ControllerSimulator(string folder, byte? j1939Address = null)
         {
             _folder = folder;
+            _j1939Address = j1939Address;
         }
 
         public int Port { get; private set; }
@@ -193,37 +200,41 @@ namespace ControllerSimulator
             byte type = request[Packet.PacketTypeOffset];
             byte address = request[Packet.SlaveAddressOffset];
             var payload = request.Skip(Packet.PayloadOffset).Take(request.Length - Packet.MinimumLength).ToArray();
-            if (!_parameters.ContainsKey(address))
+            byte device = address == _j1939Address ? DeviceConstants.MasterNodeAddress : address;
+            if (!_parameters.ContainsKey(device) || (_j1939Address.HasValue && device == SubDeviceAddress))
             {
                 return new byte[0][];
             }
 
             lock (_lock)
             {
-                var replies = Replies(type, address, payload).ToList();
+                var replies = Replies(type, address, device, payload).ToList();
                 return replies.Select(r => Frame(r.Item1, r.Item2, r.Item3)).ToList();
             }
         }
 
-        private IEnumerable<Tuple<byte, byte, byte[]>> Replies(byte type, byte address, byte[] payload)
+        private IEnumerable<Tuple<byte, byte, byte[]>> Replies(byte type, byte address, byte device, byte[] payload)
         {
             switch (type)
             {
                 case PacketType.DeviceInfoRequest:
-                    if (address == DeviceConstants.MasterNodeAddress)
+                    if (device == DeviceConstants.MasterNodeAddress)
                     {
                         yield return Tuple.Create(PacketType.DeviceInfoResponse, address, DeviceInfo(4002, "SIM-0001", "controller"));
                     }
-                    yield return Tuple.Create(PacketType.DeviceInfoResponse, SubDeviceAddress, DeviceInfo(1002, "SIM-0004", "pump"));
+                    if (!_j1939Address.HasValue)
+                    {
+                        yield return Tuple.Create(PacketType.DeviceInfoResponse, SubDeviceAddress, DeviceInfo(1002, "SIM-0004", "pump"));
+                    }
                     break;
                 case PacketType.ReadParameter:
-                    yield return Tuple.Create(PacketType.ReadParameterResult, address, ReadParameters(address, payload));
+                    yield return Tuple.Create(PacketType.ReadParameterResult, address, ReadParameters(device, payload));
                     break;
                 case PacketType.ParameterExtendedReadRequest:
-                    yield return Tuple.Create(PacketType.ParameterExtendedReadResponse, address, ReadParameters(address, payload, true));
+                    yield return Tuple.Create(PacketType.ParameterExtendedReadResponse, address, ReadParameters(device, payload, true));
                     break;
                 case PacketType.SetParameter:
-                    yield return Tuple.Create(PacketType.SetParameterResult, address, SetParameters(address, payload));
+                    yield return Tuple.Create(PacketType.SetParameterResult, address, SetParameters(device, payload));
                     break;
                 case PacketType.Connect:
                     var accepted = payload.SequenceEqual(DeviceConstants.ConnectKey);
