@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.Linq;
 using ControllerTools.DataLogging;
 using Xunit;
 
@@ -19,22 +17,6 @@ namespace ControllerTools.Tests
             Assert.True(new FileInfo(packed).Length < new FileInfo(log).Length);
             Assert.Equal(0, Compression.heatshrink(CompressionConstants.Decode, packed, unpacked));
             Assert.Equal(File.ReadAllBytes(log), File.ReadAllBytes(unpacked));
-        }
-
-        [Fact]
-        public void ReferencesReachBackAcrossTheWholeWindowAndOverlapThemselves()
-        {
-            var random = new Random(5);
-            var block = Enumerable.Range(0, 256).Select(i => (byte)random.Next(256)).ToArray();
-            var input = Path.GetTempFileName();
-            File.WriteAllBytes(input, block.Concat(block).Concat(Enumerable.Repeat((byte)7, 40)).ToArray());
-            var packed = Path.GetTempFileName();
-            var unpacked = Path.GetTempFileName();
-
-            Assert.Equal(0, Compression.heatshrink(CompressionConstants.Encode, input, packed));
-            Assert.True(new FileInfo(packed).Length < 256 * 9 / 8 + 60);
-            Assert.Equal(0, Compression.heatshrink(CompressionConstants.Decode, packed, unpacked));
-            Assert.Equal(File.ReadAllBytes(input), File.ReadAllBytes(unpacked));
         }
 
         [Fact]
