@@ -17,21 +17,18 @@ namespace FTD2XX_NET
         public const string AdaptersVariable = "FTDI_ADAPTERS";
 
         /// <summary>The controller's serial line: until the adapter matches it, no data passes.</summary>
-        public const uint LineBaudRate = 115200;
-        public const byte LineDataBits = 8;
-        public const byte LineStopBits = 2;
+        private const uint LineBaudRate = 115200;
+        private const byte LineDataBits = 8;
+        private const byte LineStopBits = 2;
 
         public enum FT_STATUS
         {
             FT_OK,
-            FT_INVALID_HANDLE,
             FT_DEVICE_NOT_FOUND,
             FT_DEVICE_NOT_OPENED,
             FT_IO_ERROR,
             FT_INSUFFICIENT_RESOURCES,
-            FT_INVALID_PARAMETER,
-            FT_INVALID_BAUD_RATE,
-            FT_OTHER_ERROR = 18
+            FT_OTHER_ERROR
         }
 
         public class FT_DEVICE_INFO_NODE

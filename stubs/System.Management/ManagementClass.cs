@@ -37,7 +37,7 @@ namespace System.Management
 
     public class ManagementClass
     {
-        public const string UsbDevicesFolder = "/sys/bus/usb/devices";
+        private const string UsbDevicesFolder = "/sys/bus/usb/devices";
 
         private readonly string _className;
 

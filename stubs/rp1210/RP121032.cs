@@ -15,8 +15,7 @@ namespace rp1210
     {
         NO_ERRORS = 0,
         ERR_CLIENT_DISCONNECTED = 151,
-        ERR_HARDWARE_NOT_RESPONDING = 188,
-        ERR_MESSAGE_NOT_SENT = 194
+        ERR_HARDWARE_NOT_RESPONDING = 188
     }
 
     public enum RP1210_Commands
