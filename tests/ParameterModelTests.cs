@@ -115,6 +115,9 @@ namespace ControllerTools.Tests
             Assert.Null(mode.Validate(value));
             value.Update(new byte[] { 3 }, 0);
             Assert.Equal("Value outside specified range", mode.Validate(value));
+            Assert.Equal(string.Empty, value.GetValueString());
+            value.Update(new byte[] { 16 }, 0);
+            Assert.Equal("High", value.GetValueString());
             mode.AllowedValues.Add(new EnumerationParameterOption { Name = "Low", Value = 1UL });
             Assert.Equal("All value names must be unique", mode.Validate());
             Assert.Equal("Must have at least one value", new EnumerationParameterDescriptor(1, "Empty").Validate());

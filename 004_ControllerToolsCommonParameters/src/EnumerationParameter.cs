@@ -99,12 +99,9 @@ namespace ControllerTools.Common.Parameters {
         public override int Update(byte[] source, int offset) {
             var bytes = _underlyingInstance.Update(source, offset);
 
-            try {
-                // Assigns the option name to the numeric store; a name string is ignored by the
-                // numeric setter, so this mainly refreshes the option.
-                Value = _currentValue.Name;
-            } catch (NullReferenceException exception) {
-                Log.Warn(exception, "Enumeration value was null.");
+            lock (_lock) {
+                // The matching option follows the number just read, as after every write.
+                RefreshCurrentOption();
             }
             
             return bytes;
