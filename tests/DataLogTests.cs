@@ -78,11 +78,13 @@ namespace ControllerTools.Tests
             Assert.EndsWith(",13:05:31.000,2000,450010000000000000,70100000000000000,37000,21.6", lines[2]);
 
             var segment = segments.Single();
-            Assert.Equal(4, segment.coordsShrunk.Count);
-            Assert.Equal(45.001, segment.coordsShrunk[1].Latitude, 9);
+            Assert.Equal(5, segment.coordsShrunk.Count);
+            Assert.Equal(45.004, segment.coordsShrunk[4].Latitude, 9);
             var data = segment.extendedData.Data.ToDictionary(d => d.Name, d => d.Value);
+            var last = new DateTime(2024, 3, 10, 13, 5, 34);
+            Assert.Equal(last.ToShortDateString() + " " + last.ToLongTimeString(), data["Time To:"]);
             Assert.Equal("36 [km/h]", data["Min Speed:"]);
-            Assert.Equal("39 [km/h]", data["Max Speed:"]);
+            Assert.Equal("40 [km/h]", data["Max Speed:"]);
         }
 
         [Fact]

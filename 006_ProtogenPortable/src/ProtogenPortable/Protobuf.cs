@@ -769,6 +769,10 @@ namespace ProtogenPortable
 
                 for (int pointcount = 0, index = 0; index < shrunkpoints.coordinates.Count; index++)
                 {
+                    pointsSegment.coordinates.Add(shrunkpoints.coordinates.ElementAt(index));
+                    pointsSegment.time.Add(shrunkpoints.time.ElementAt(index));
+                    pointsSegment.speed.Add(shrunkpoints.speed.ElementAt(index));
+                    pointcount++;
                     // At the last point the segment size becomes the current count, so the
                     // remaining points close one last segment.
                     if (index == shrunkpoints.coordinates.Count - 1)
@@ -782,7 +786,7 @@ namespace ProtogenPortable
                         int k;
                         // The very first segment has no carried-over start point, so its last
                         // index is one less.
-                        if (index == segmentpointcount)
+                        if (index == segmentpointcount - 1)
                         {
                             k = segmentpointcount - 1;
                         }
@@ -847,10 +851,6 @@ namespace ProtogenPortable
 
                         pointcount = 0;
                     }
-                    pointsSegment.coordinates.Add(shrunkpoints.coordinates.ElementAt(index));
-                    pointsSegment.time.Add(shrunkpoints.time.ElementAt(index));
-                    pointsSegment.speed.Add(shrunkpoints.speed.ElementAt(index));
-                    pointcount++;
                 }
             }
         }
