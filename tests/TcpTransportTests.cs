@@ -36,8 +36,12 @@ namespace ControllerTools.Tests
         {
             using (var controller = new TcpController())
             {
+                int passes = 0;
+                controller.Enumerator.EnumerationCompleted += (enumerator, devices) => passes++;
                 var connection = (TcpDeviceConnection)controller.Manager.Connect(new TcpConnectionParameters { IpAddress = "127.0.0.1", Port = (short)controller.Simulator.Port });
                 Assert.True(connection.IsOpened);
+                // Two polling passes, each pruning the connections silent for ConnectionTimeout.
+                Assert.True(TcpController.Until(() => passes >= 2));
                 Assert.Contains(connection, controller.Repository.GetAllConnections());
                 Assert.Equal(1234, BitConverter.ToUInt16(ReadParameter(connection, 1).Value, 0));
 

@@ -37,6 +37,8 @@ namespace ControllerTools.Communication
                 return null;
             }
 
+            // The connection timeout counts from the connect, as for a connection the enumerator makes.
+            connection.LastReceived = DateTime.Now;
             connection.StartReceiver();
             lock (_lock)
             {
