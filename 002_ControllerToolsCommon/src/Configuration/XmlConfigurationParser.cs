@@ -1323,9 +1323,12 @@ namespace ControllerTools.Common.Configuration
                 switch (attr.LocalName)
                 {
                     case PARAM_ATTRIBUTE_ID:
-                        // A value that does not parse leaves commId at 0, and 0 is still stored as
-                        // the device id; the parse result is not checked.
+                        // A value that does not parse is a configuration error, not device id 0.
                         parsedValue = int.TryParse(attr.Value, out commId);
+                        if (!parsedValue)
+                        {
+                            throw new InvalidConfigurationException("Invalid commDevice id attribute", GetType().FullName);
+                        }
                         break;
                     default:
                         throw new UnknownAttributeException(featureNode.LocalName, attr.LocalName, GetType().FullName);
@@ -1390,6 +1393,11 @@ namespace ControllerTools.Common.Configuration
 
             Log.Debug("Parsing the backColor attribute");
             XmlAttribute XmlAtr = logoNode.Attributes["backColor"];
+            // nothing to do either if backColor is not among the attributes
+            if (XmlAtr == null)
+            {
+                return;
+            }
             string TmpString = XmlAtr.Value;
 
             // The pattern is not anchored, so the first three comma-separated digit groups
@@ -1591,6 +1599,8 @@ namespace ControllerTools.Common.Configuration
                             _configuration.DataPages.Add(page);
                         }
                         break;
+                    case CommentNode:
+                        break;
                     default:
                         throw new InvalidConfigurationException(
                             string.Format("Unexpected node of type {0} in data pages section", node.LocalName),
@@ -1634,6 +1644,8 @@ namespace ControllerTools.Common.Configuration
                             {
                                 page.Parameters.Add(dataPoint);
                             }
+                            break;
+                        case CommentNode:
                             break;
                         default:
                             throw new UnknownAttributeException(DataPageNode, childNode.LocalName, GetType().FullName);
@@ -1696,10 +1708,13 @@ namespace ControllerTools.Common.Configuration
         {
             Log.Debug("ParseDataLoggingSection");
             List<DataLoggingId> dataLoggingList = new List<DataLoggingId>();
-            // Every child, including comments and whitespace nodes, becomes an entry; a comment
-            // node has null Attributes, so the indexer access fails there.
+            // Every child but a comment becomes an entry.
             foreach (XmlNode node in child.ChildNodes)
             {
+                if (node.LocalName == CommentNode)
+                {
+                    continue;
+                }
                 DataLoggingId entry = new DataLoggingId
                 {
                     Option = node.Attributes["option"]?.InnerText,
