@@ -143,6 +143,9 @@ namespace ControllerTools.Tests
             Assert.Equal((ushort?)0x0102, fragments.Single().ParameterId);
             Assert.Equal(new byte[] { 0xEF, 0xBE }, fragments.Single().Value);
             Assert.Equal(6, stopped);
+            Assert.Equal(0x0102, ParameterReadParser.GetRequestedFeature(results));
+            Assert.Equal(0, ParameterReadParser.GetSupportResult(results));
+            Assert.False(new PelsalixController().IsHardwareRevisionAvailable());
 
             var setResults = Wire.Received(PacketType.SetParameterResult, 5, 2, 1, 0, 3, 0, (byte)ParameterResultCode.OutOfRange, 9);
             var setFragments = ParameterSetParser.GetParameterResults(setResults, ref stopped);

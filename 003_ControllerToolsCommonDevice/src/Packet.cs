@@ -261,7 +261,8 @@ namespace ControllerTools.Common.Device
                     {
                         string bytes = Encoding.ASCII.GetString(this.Data, 0, this.currentIndex);
                         Log.Debug("Dropping bytes: " + bytes);
-                        this.currentIndex = 0;
+                        // A second 'C' may start the genuine packet, so it stays as the first byte.
+                        this.currentIndex = this.Data[1] == 'C' ? 1 : 0;
                     }
                 }
                 else if (this.currentIndex == 3 || this.currentIndex == 4)

@@ -10,16 +10,12 @@ namespace ControllerTools.Common.Device
         public const Int32 SupportOffset = 2;
         public const Int32 SupportSize = 1;
 
-        /// <summary>
-        /// Reads from the start of the complete portion, which holds the header sync bytes, not the
-        /// payload.
-        /// </summary>
         public static UInt16 GetRequestedFeature(Packet packet)
         {
             ConfirmPacketType(packet);
 
-            var data = packet.GetCompletePortion();
-            return BitConverter.ToUInt16(data.Array, data.Offset);
+            var data = packet.GetPayload();
+            return BitConverter.ToUInt16(data.Array, data.Offset + FeatureOffset);
 
         }
 
@@ -27,7 +23,7 @@ namespace ControllerTools.Common.Device
         {
             ConfirmPacketType(packet);
 
-            var data = packet.GetCompletePortion();
+            var data = packet.GetPayload();
             return data.Array[data.Offset + SupportOffset];
         }
         /// <summary>

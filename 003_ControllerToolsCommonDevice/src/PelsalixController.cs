@@ -24,9 +24,9 @@ namespace ControllerTools.Common.Device
 			get 
 			{
                 if (!_hardwareRevision.HasValue)
-				    return 0x00000000;
+				    return null;
 				// Only the low byte is returned, so 0x00000305 gives 5, and the upper bytes feed
-				// AccessoryFlags. When unset this returns 0, never null.
+				// AccessoryFlags. When unset this returns null.
 				return Convert.ToUInt32(BitConverter.GetBytes((uint) _hardwareRevision)[0]);
 			} 
 
