@@ -56,7 +56,7 @@ namespace ControllerTools.Tests
             label.Update(new byte[] { (byte)'a', (byte)'b', 0, (byte)'z' });
             Assert.Equal("ab", label.Value);
             label.Value = "too long";
-            Assert.Equal(string.Empty, label.Descriptor.Validate(label));
+            Assert.Equal("String length outside specified range", label.Descriptor.Validate(label));
 
             var mode = store.Get(5);
             Assert.True(mode.SetValue("High"));
@@ -70,6 +70,8 @@ namespace ControllerTools.Tests
             Assert.Equal(new object[] { 4660m, true }, ((List<object>)structure.Value).ToArray());
             structure.Value = new List<object> { (ushort)7, false };
             Assert.Equal(new byte[] { 7, 0, 0 }, structure.GetBytes());
+            Assert.Equal(3, structure.Update(new byte[] { 0xFF, 0x34, 0x12, 1 }, 1));
+            Assert.Equal(new object[] { 4660m, true }, ((List<object>)structure.Value).ToArray());
         }
 
         [Fact]
@@ -85,15 +87,24 @@ namespace ControllerTools.Tests
             Assert.Null(unsigned.Validate(value));
             value.Update(new byte[] { 9 });
             Assert.Equal("Out of range", unsigned.Validate(value));
+            Assert.False(value.SetValue("-1"));
+            Assert.False(value.ImportValue("-1"));
+            Assert.False(value.SetValue("300"));
+            Assert.Equal(new byte[] { 9 }, value.GetBytes());
+            Assert.Equal(9m, value.Value);
 
             var negative = new NumericParameterDescriptor(NumericParameterType.Signed32Bit, 2, "S");
             negative.SetMinValue(-100L);
             negative.SetMaxValue(-20L);
             var negativeValue = negative.CreateStoreInstance();
-            Assert.Equal(-100m, negativeValue.Value);
-            negativeValue.Update(new byte[] { 0xEC, 0xFF, 0xFF, 0xFF });
             Assert.Equal(-20m, negativeValue.Value);
+            negativeValue.Update(new byte[] { 0xCE, 0xFF, 0xFF, 0xFF });
+            Assert.Equal(-50m, negativeValue.Value);
             Assert.Null(negative.Validate(negativeValue));
+            negativeValue.Value = (short)-30;
+            Assert.Equal(-30m, negativeValue.Value);
+            negativeValue.Value = -40.0;
+            Assert.Equal(-40m, negativeValue.Value);
             negative.SetMaxValue(-200L);
             Assert.NotNull(negative.Validate());
 
@@ -118,6 +129,9 @@ namespace ControllerTools.Tests
             Assert.Equal(string.Empty, value.GetValueString());
             value.Update(new byte[] { 16 }, 0);
             Assert.Equal("High", value.GetValueString());
+            mode.AllowedValues.Add(new EnumerationParameterOption { Name = "Middle", Value = 8 });
+            value.Update(new byte[] { 8 }, 0);
+            Assert.Null(mode.Validate(value));
             mode.AllowedValues.Add(new EnumerationParameterOption { Name = "Low", Value = 1UL });
             Assert.Equal("All value names must be unique", mode.Validate());
             Assert.Equal("Must have at least one value", new EnumerationParameterDescriptor(1, "Empty").Validate());

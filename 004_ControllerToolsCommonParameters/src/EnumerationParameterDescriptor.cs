@@ -15,7 +15,7 @@ namespace ControllerTools.Common.Parameters {
         public ControllerParameterDescriptor BaseTypeDescriptor { get; set; }
 
         /// <summary>
-        /// Values are compared by equality with the parameter value, so their boxed type matters.
+        /// Values are compared as numbers with the parameter value, whatever their boxed type.
         /// </summary>
         public IList<EnumerationParameterOption> AllowedValues { get; set; }
 
@@ -40,9 +40,9 @@ namespace ControllerTools.Common.Parameters {
             }
 
             foreach (var enumerationOption in AllowedValues) {
-                // The parameter value is a boxed Int64 or UInt64, so an option stored as another
-                // integer type, such as an Int32, never matches through Equals.
-                if (parameter.Value.Equals(enumerationOption.Value)) {
+                // The parameter value is a boxed Int64 or UInt64, so both are compared as numbers
+                // whatever integer type the option is stored as.
+                if (System.Convert.ToDecimal(parameter.Value) == System.Convert.ToDecimal(enumerationOption.Value)) {
                     return null;
                 }
             }

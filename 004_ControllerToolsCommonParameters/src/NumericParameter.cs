@@ -61,54 +61,54 @@ namespace ControllerTools.Common.Parameters {
                 throw new ArgumentNullException("bytes");
             }
             
-            // Cleared first so a shorter input leaves zeros in the upper bytes instead of earlier
-            // data.
-            Array.Clear(_sized, 0, _sized.Length);
-            var expected = Math.Min(Descriptor.Size, _sized.Length);
-
-            // The count is limited by the input left after offset, so short input is zero-padded
-            // rather than throwing.
-            expected = Math.Min(Descriptor.Size, bytes.Length - offset);
-            
-            Array.Copy(bytes, offset, _sized, 0, expected);
-            object val = null;
-            // Sizes other than 1, 2, 4 and 8 throw, even though some bytes have already been
-            // copied.
-            switch (_descriptor.Size) {
-                case 1:
-                    if (_descriptor.Signed) {
-                        // For size 1 the byte is reinterpreted as sbyte; 0xFF reads as -1.
-                        val = (sbyte)_sized[0];
-                    } else {
-                        val = _sized[0];
-                    }
-                    break;
-                case 2:
-                    if (_descriptor.Signed) {
-                        val = BitConverter.ToInt16(_sized, 0);
-                    } else {
-                        val = BitConverter.ToUInt16(_sized, 0);
-                    }
-                    break;
-                case 4:
-                    if (_descriptor.Signed) {
-                        val = BitConverter.ToInt32(_sized, 0);
-                    } else {
-                        val = BitConverter.ToUInt32(_sized, 0);
-                    }
-                    break;
-                case 8:
-                    if (_descriptor.Signed) {
-                        val = BitConverter.ToInt64(_sized, 0);
-                    } else {
-                        val = BitConverter.ToUInt64(_sized, 0);
-                    }
-                    break;
-                default:
-                    throw new InvalidOperationException("Unknown integer size");
-            }
-
             lock (_lock) {
+                // Cleared first so a shorter input leaves zeros in the upper bytes instead of earlier
+                // data.
+                Array.Clear(_sized, 0, _sized.Length);
+                var expected = Math.Min(Descriptor.Size, _sized.Length);
+
+                // The count is limited by the input left after offset, so short input is zero-padded
+                // rather than throwing.
+                expected = Math.Min(Descriptor.Size, bytes.Length - offset);
+            
+                Array.Copy(bytes, offset, _sized, 0, expected);
+                object val = null;
+                // Sizes other than 1, 2, 4 and 8 throw, even though some bytes have already been
+                // copied.
+                switch (_descriptor.Size) {
+                    case 1:
+                        if (_descriptor.Signed) {
+                            // For size 1 the byte is reinterpreted as sbyte; 0xFF reads as -1.
+                            val = (sbyte)_sized[0];
+                        } else {
+                            val = _sized[0];
+                        }
+                        break;
+                    case 2:
+                        if (_descriptor.Signed) {
+                            val = BitConverter.ToInt16(_sized, 0);
+                        } else {
+                            val = BitConverter.ToUInt16(_sized, 0);
+                        }
+                        break;
+                    case 4:
+                        if (_descriptor.Signed) {
+                            val = BitConverter.ToInt32(_sized, 0);
+                        } else {
+                            val = BitConverter.ToUInt32(_sized, 0);
+                        }
+                        break;
+                    case 8:
+                        if (_descriptor.Signed) {
+                            val = BitConverter.ToInt64(_sized, 0);
+                        } else {
+                            val = BitConverter.ToUInt64(_sized, 0);
+                        }
+                        break;
+                    default:
+                        throw new InvalidOperationException("Unknown integer size");
+                }
+
                 // _bytes keeps exactly Size bytes, whatever the length of the input.
                 var sizedBytes = new byte[_descriptor.Size];
                 Array.Copy(_sized, sizedBytes, sizedBytes.Length);
@@ -118,11 +118,10 @@ namespace ControllerTools.Common.Parameters {
                 } else {
                     _value = Convert.ToUInt64(val);
                 }
+
+                // The number of bytes actually copied, which can be fewer than Size on short input.
+                return expected;
             }
-
-            // The number of bytes actually copied, which can be fewer than Size on short input.
-            return expected;
-
         }
 
         /// <summary>
@@ -134,7 +133,7 @@ namespace ControllerTools.Common.Parameters {
                 switch (_descriptor.Size) {
                     case 1:
                         if (_descriptor.Signed) {
-                            // Convert.ToSByte throws on overflow, which the catch below handles.
+                            // Convert.ToSByte throws on overflow, before _bytes is replaced.
                             value = Convert.ToSByte(_valueSigned);
                             _bytes = new[] {unchecked((byte)(sbyte) value)};
                         }
@@ -175,15 +174,10 @@ namespace ControllerTools.Common.Parameters {
                         break;
                 }
             } catch (OverflowException) {
-                if (_descriptor.Signed) {
-                    value = Convert.ToInt64(_valueSigned);
-                    _bytes = BitConverter.GetBytes((long) value);
-                } else {
-                    value = _value;
-                    _bytes = BitConverter.GetBytes((UInt64) value);
-                }
-
-                Debug.Write("Overflow occurred - how can we indicate in a return value of the problem");
+                // The value does not fit the parameter's size: the value of the unchanged _bytes
+                // is restored and the caller is told through the exception.
+                Update(_bytes);
+                throw;
             }
             return value;
         }
@@ -214,8 +208,8 @@ namespace ControllerTools.Common.Parameters {
                     var convertible = value as IConvertible;
                     if (convertible != null) {
                         byte[] newBytes = null;
-                        // Non-decimal numbers are written as their raw bytes, not scaled; Decimal
-                        // input alone goes through the scaling SetValue.
+                        // Integer numbers are written as their raw bytes, not scaled; decimal and
+                        // floating point input goes through the scaling SetValue.
                         switch (convertible.GetTypeCode()) {
                             case TypeCode.Empty:
                             case TypeCode.Object:
@@ -227,20 +221,21 @@ namespace ControllerTools.Common.Parameters {
                                 // These types are ignored without any error.
                                 break;
                             case TypeCode.SByte:
-                                // Widened to two bytes, though Update reads only Size bytes.
-                                newBytes = BitConverter.GetBytes((short)convertible.ToSByte(CultureInfo.InvariantCulture));
+                                // Signed values are widened to eight bytes so that negative values
+                                // are sign-extended; Update reads only Size bytes.
+                                newBytes = BitConverter.GetBytes((long)convertible.ToSByte(CultureInfo.InvariantCulture));
                                 break;
                             case TypeCode.Byte:
                                 newBytes = BitConverter.GetBytes((short)convertible.ToByte(CultureInfo.InvariantCulture));
                                 break;
                             case TypeCode.Int16:
-                                newBytes = BitConverter.GetBytes(convertible.ToInt16(CultureInfo.InvariantCulture));
+                                newBytes = BitConverter.GetBytes((long)convertible.ToInt16(CultureInfo.InvariantCulture));
                                 break;
                             case TypeCode.UInt16:
                                 newBytes = BitConverter.GetBytes(convertible.ToUInt16(CultureInfo.InvariantCulture));
                                 break;
                             case TypeCode.Int32:
-                                newBytes = BitConverter.GetBytes(convertible.ToInt32(CultureInfo.InvariantCulture));
+                                newBytes = BitConverter.GetBytes((long)convertible.ToInt32(CultureInfo.InvariantCulture));
                                 break;
                             case TypeCode.UInt32:
                                 newBytes = BitConverter.GetBytes(convertible.ToUInt32(CultureInfo.InvariantCulture));
@@ -252,11 +247,11 @@ namespace ControllerTools.Common.Parameters {
                                 newBytes = BitConverter.GetBytes(convertible.ToUInt64(CultureInfo.InvariantCulture));
                                 break;
                             case TypeCode.Single:
-                                // Float bit patterns are copied raw, not converted to integers.
-                                newBytes = BitConverter.GetBytes(convertible.ToSingle(CultureInfo.InvariantCulture));
+                                // Floating point values are set by their number, as decimals are.
+                                SetValue(convertible.ToDecimal(CultureInfo.InvariantCulture));
                                 break;
                             case TypeCode.Double:
-                                newBytes = BitConverter.GetBytes(convertible.ToDouble(CultureInfo.InvariantCulture));
+                                SetValue(convertible.ToDecimal(CultureInfo.InvariantCulture));
                                 break;
                             case TypeCode.Decimal:
                                 SetValue((decimal)value);
@@ -282,12 +277,11 @@ namespace ControllerTools.Common.Parameters {
             var maximumRange = descriptorInstance.GetMaxValue();
 
             // Zero is chosen when the range contains it, otherwise the bound nearest zero: the
-            // minimum if it is non-negative, and the minimum, not the maximum, if both bounds are
-            // negative.
+            // minimum if it is non-negative, and the maximum if both bounds are negative.
             if (minimumRange >= 0) {
                 SetValue(minimumRange);
             } else if (maximumRange < 0) {
-                SetValue(minimumRange);
+                SetValue(maximumRange);
             } else {
                 SetValue(0.0M);
             }
@@ -324,7 +318,12 @@ namespace ControllerTools.Common.Parameters {
             var validValue = Decimal.TryParse(value, out valueEntered);
 
             if (validValue) {
-                SetValue(valueEntered);
+                try {
+                    SetValue(valueEntered);
+                } catch (OverflowException) {
+                    // A negative value for an unsigned parameter, or one past 64 bits.
+                    validValue = false;
+                }
             }
 
             return validValue;
@@ -340,7 +339,8 @@ namespace ControllerTools.Common.Parameters {
                     // The product is truncated toward zero; with Scale 2, 1.239 is stored as 123.
                     _valueSigned = (Int64)(newValue * _descriptor.ScaleFactor);
                 } else {
-                    // A negative input throws an OverflowException from the ulong conversion.
+                    // A negative input throws an OverflowException from the ulong conversion, and
+                    // so does a value too large for the size, from GetSizedValue.
                     _value = (UInt64) (newValue*_descriptor.ScaleFactor);
                 }
                 // Called for its effect of rebuilding _bytes; the returned value is discarded.
@@ -368,7 +368,11 @@ namespace ControllerTools.Common.Parameters {
             var validValue = Decimal.TryParse(importText, out valueEntered);
 
             if (validValue) {
-                SetValue(valueEntered);
+                try {
+                    SetValue(valueEntered);
+                } catch (OverflowException) {
+                    validValue = false;
+                }
             }
 
             return validValue;

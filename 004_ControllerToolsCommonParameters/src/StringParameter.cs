@@ -133,8 +133,7 @@ namespace ControllerTools.Common.Parameters
 
 
     /// <summary>
-    /// Returns null when valid and an empty string when the length is outside the limits; both
-    /// count as success to callers that test with IsNullOrEmpty.
+    /// Returns null when valid and a message when the length is outside the limits.
     /// </summary>
     public string Validate( StringParameter parameter )
     {
@@ -158,7 +157,7 @@ namespace ControllerTools.Common.Parameters
         return null;
       }
 
-      return string.Empty;
+      return "String length outside specified range";
     }
 
     public override string Validate( ControllerParameter parameter )

@@ -91,11 +91,11 @@ namespace ControllerTools.Common.Parameters
 
       for ( int i = 0; i < Elements.Count; i++ )
       {
-        if ( readBytes < bytes.Length )
+        if ( offset + readBytes < bytes.Length )
         {
           // Each element's return value is the number of bytes it consumed, which advances the
           // read position for the next element.
-          readBytes += Elements[i].Update( bytes, readBytes );
+          readBytes += Elements[i].Update( bytes, offset + readBytes );
         }
       }
       return readBytes;
