@@ -91,6 +91,9 @@ namespace ControllerTools.Tests
         public void DecodesDataOnlyThenWritesCsv()
         {
             var log = LogFile(3);
+            var written = File.ReadAllBytes(log);
+            Assert.Throws<InvalidOperationException>(() => new Protobuf().PrependDateTime(null, log));
+            Assert.Equal(written, File.ReadAllBytes(log));
             new Protobuf().PrependDateTime(new DateTime(2024, 3, 10, 13, 5, 30), log);
             var entries = new List<DataLogEntry>();
             using (var stream = File.OpenRead(log))
@@ -150,7 +153,7 @@ namespace ControllerTools.Tests
             Assert.Equal(new[] { 0.0, 2.0, 3.0 }, reduced.coordinates.Select(p => p.Coordinate.Latitude).ToArray());
             Assert.Equal(3, reduced.speed.Count);
             track.coordinates.RemoveRange(2, 2);
-            Assert.Empty(KmlShrink.DouglasPeuckerReduction(track, 0.001).coordinates);
+            Assert.Equal(2, KmlShrink.DouglasPeuckerReduction(track, 0.001).coordinates.Count);
         }
     }
 }

@@ -17,13 +17,12 @@ namespace ProtogenPortable
 		/// <returns>A reduced set of Points. This will also reduce any associated data
 		/// like altitude or time which share the same index </returns>
 		public static KmlPoints DouglasPeuckerReduction(KmlPoints Points, double Tolerance){
-			// Fewer than three points leaves nothing to drop, so an empty KmlPoints is returned
-			// rather than the input; callers get zero points back for a null, one, two or three
-			// point track.
+			// Fewer than three points leaves nothing to drop, so the input is returned as it is;
+			// only a null track gives an empty KmlPoints.
 			if (Points == null || Points.coordinates.Count <3)
 			{
 				Log.Debug("Not enough points or null");
-				return new KmlPoints(); // No need to calculate. No reduction.
+				return Points ?? new KmlPoints(); // No need to calculate. No reduction.
 			}
 
 			Int32 firstPoint = 0;

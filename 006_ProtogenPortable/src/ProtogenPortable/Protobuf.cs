@@ -33,9 +33,10 @@ namespace ProtogenPortable
             // File.Copy without overwrite throws if the target exists.
             var extrafile = Path.GetTempFileName();
 
+            File.Delete(extrafile);
+            File.Copy(file, extrafile);
+            try
             {
-                File.Delete(extrafile);
-                File.Copy(file, extrafile);
                 File.Delete(file);
 
                 using (var write = File.OpenWrite(file))
@@ -84,6 +85,13 @@ namespace ProtogenPortable
                         write.Write(filebuff, 0, filebuff.Length);
                     }
                 }
+            }
+            catch
+            {
+                // The file is put back from its copy, so a failed rewrite loses no log data.
+                File.Copy(extrafile, file, true);
+                File.Delete(extrafile);
+                throw;
             }
             File.Delete(extrafile);
         }
