@@ -179,7 +179,7 @@ namespace ControllerTools.Tests
         public void ParameterFileReaderReportsWhatItCannotUse()
         {
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
-            File.WriteAllText(path, "<parameters name='x'><parameter>1</parameter><parameter id='70000'>2</parameter><parameter id='3'>4</parameter></parameters>");
+            File.WriteAllText(path, "<parameters name='x'><!-- saved --><parameter>1</parameter><parameter id='70000'>2</parameter><parameter id='3'>4</parameter></parameters>");
             var reader = new ParametersFileReader();
             Assert.True(reader.Open(path));
             var file = reader.Read();
@@ -191,6 +191,10 @@ namespace ControllerTools.Tests
             var bad = new ParametersFileReader();
             Assert.True(bad.Open(path));
             Assert.Throws<ControllerTools.Common.ControllerToolsException>(() => bad.GetHeader());
+            File.WriteAllText(path, "<settings/>");
+            var other = new ParametersFileReader();
+            Assert.True(other.Open(path));
+            Assert.Empty(other.Read().Items);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using ControllerTools.Common;
 using NLog;
@@ -159,16 +160,15 @@ namespace ControllerTools.Parameters
         
         private void ExtractParameters()
         {
-            if (_parameters == null)
-            {
-                _parameters = new List<ParameterFileUnit>();
-            }
+            // Each read starts a new list, so reading again does not repeat the entries.
+            _parameters = new List<ParameterFileUnit>();
             
             _messages = new List<string>();
             
-            if (_rootNode.HasChildNodes)
+            // A file without a parameters root gives no items, and comments are skipped.
+            if (_rootNode != null && _rootNode.HasChildNodes)
             {
-                foreach (XmlElement node in _rootNode.ChildNodes)
+                foreach (XmlElement node in _rootNode.ChildNodes.OfType<XmlElement>())
                 {
                     if (!node.HasAttribute("id"))
                     {
