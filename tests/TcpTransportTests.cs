@@ -199,6 +199,9 @@ namespace ControllerTools.Tests
                 var copy = Path.GetTempFileName();
                 Assert.True(files.ReadFile(null, "log1.bin", copy, 3500));
                 Assert.Equal(content, File.ReadAllBytes(copy));
+                var worker = new System.ComponentModel.BackgroundWorker { WorkerReportsProgress = true };
+                Assert.True(files.ReadFile(worker, "log1.bin", copy, 0));
+                Assert.Equal(content, File.ReadAllBytes(copy));
 
                 Assert.True(files.RemoveFile("log1.bin"));
                 Assert.Empty(files.ListDirectory());

@@ -163,7 +163,8 @@ namespace ControllerTools.FileOperations
                                 transferComplete = tempSegment.Count == 0;
                                 outStream.Write(tempSegment.Array, tempSegment.Offset, tempSegment.Count);
 
-                                if (worker != null)
+                                // An expected size of zero gives no percentage to report.
+                                if (worker != null && fileSize != 0)
                                 {
                                     // Percentage of the expected size, e.g. 3400 of 4000 bytes
                                     // gives 85. ReportProgress requires WorkerReportsProgress to
@@ -285,7 +286,7 @@ namespace ControllerTools.FileOperations
                                 {
                                     // E.g. 1700 of 4000 bytes gives 42. The loop never runs for an
                                     // empty file, so the length is never zero here.
-                                    worker.ReportProgress((int)(totalBytesRead * 100 / fileStream.Length));
+                                    worker.ReportProgress((int)(totalBytesRead * 100L / fileStream.Length));
                                 }
 
                                 // A fresh full-size buffer is needed because the previous one may
