@@ -26,7 +26,7 @@ namespace ControllerTools.Tests
         {
             Directory.CreateDirectory(Folder);
             Simulator = new ControllerSimulator.ControllerSimulator(Folder);
-            // TcpConnectionParameters holds the port as an Int16, so the stand-in takes one below 32768.
+            // The stand-in takes the first free port from a random start.
             for (int port = 20000 + new Random().Next(10000); ; port++)
             {
                 try

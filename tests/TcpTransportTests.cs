@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using ControllerTools.Common;
 using ControllerTools.Common.Device;
 using ControllerTools.Common.Parameters;
 using ControllerTools.Communication;
@@ -49,6 +52,10 @@ namespace ControllerTools.Tests
                 controller.Manager.Stop();
                 Assert.False(connection.IsOpened);
                 Assert.False(((TcpDeviceConnection)controller.Master).IsOpened);
+                // Polling again after the stop finds the controller again.
+                controller.Polling.Start();
+                Assert.True(TcpController.Until(() => ((TcpDeviceConnection)controller.Master).IsOpened));
+                controller.Polling.Stop();
 
                 Assert.Throws<ArgumentException>(() => controller.Manager.Connect(new J1939ConnectionParameters()));
                 Assert.Throws<ArgumentException>(() => new TcpConnectionManager().Start(new ConnectionManagerInitParameters()));
@@ -130,9 +137,9 @@ namespace ControllerTools.Tests
             return path;
         }
 
-        static ReprogrammingService Reprogram(IDeviceConnection connection, string file)
+        static ReprogrammingService Reprogram(IDeviceConnection connection, string file, int timeout = 5000)
         {
-            var service = new ReprogrammingService(connection, file);
+            var service = new ReprogrammingService(connection, file) { ConnectTimeout = timeout, RebootTimeout = timeout };
             var done = new ManualResetEventSlim();
             service.ReprogrammingCompleted += (s, e) => done.Set();
             Assert.True(service.Initialize());
@@ -155,7 +162,35 @@ namespace ControllerTools.Tests
                 var wrongName = Reprogram(controller.Master, HexFile(".txt", new byte[40]));
                 Assert.NotEqual(ReprogrammingResultCode.Success, wrongName.ReprogrammingResult);
                 Assert.Equal(program, controller.Simulator.ReadImage(0x08000000, 40));
+                var malformed = Path.GetTempFileName() + ".hex";
+                File.WriteAllLines(malformed, new[] { Record(IntelHex.XTND_LIN_ADDR_REC, 0, 0x08, 0x00), ":0100000001FF" });
+                Assert.NotEqual(ReprogrammingResultCode.Success, Reprogram(controller.Master, malformed).ReprogrammingResult);
+                Assert.Equal(program, controller.Simulator.ReadImage(0x08000000, 40));
+
+                var reversed = program.Reverse().ToArray();
+                Assert.Equal(ReprogrammingResultCode.Success, Reprogram(controller.Master, HexFile(".HEX", reversed)).ReprogrammingResult);
+                Assert.Equal(reversed, controller.Simulator.ReadImage(0x08000000, 40));
             }
+        }
+
+        [Fact]
+        public void ReprogrammingErasesNothingWhenTheControllerNeverAnswers()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var connection = new TcpDeviceConnection(new PelsalixSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp),
+                new ThreadExecutionModel(TcpConnectionManager.ReceivePollingInterval), IPAddress.Loopback, ((IPEndPoint)silent.LocalEndpoint).Port);
+            Assert.True(connection.Open());
+            connection.StartReceiver();
+            using (var peer = silent.AcceptSocket())
+            {
+                Assert.Equal(ReprogrammingResultCode.FailedTimeout, Reprogram(connection, HexFile(".hex", new byte[40]), 100).ReprogrammingResult);
+                var received = new byte[peer.Available];
+                peer.Receive(received);
+                Assert.DoesNotContain(Enumerable.Range(0, received.Length - 2), i => received[i] == 'C' && received[i + 1] == 'P' && received[i + 2] == PacketType.SectorEraseRequest);
+            }
+            connection.Dispose();
+            silent.Stop();
         }
 
         [Fact]

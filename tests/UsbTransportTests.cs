@@ -56,6 +56,26 @@ namespace ControllerTools.Tests
         }
 
         [Fact]
+        public void AnAdapterThatDoesNotAnswerIsClosedAfterTheScan()
+        {
+            var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            silent.Start();
+            Environment.SetEnvironmentVariable(FTDI.AdaptersVariable, "FT03=127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port);
+            var enumerator = new FtdiDeviceEnumerator(new DeviceRepository());
+            Assert.Empty(enumerator.GetConnectedDevices(100));
+            using (var first = silent.AcceptSocket())
+            {
+                // The peer reads what the scan sent, then sees the adapter's connection closed.
+                first.ReceiveTimeout = 2000;
+                var sent = new byte[4096];
+                while (first.Receive(sent) > 0)
+                {
+                }
+            }
+            silent.Stop();
+        }
+
+        [Fact]
         public void ConsoleTextBetweenPacketsRaisesDebugMessages()
         {
             var simulator = StartController("FT02");

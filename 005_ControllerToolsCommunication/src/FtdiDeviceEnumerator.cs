@@ -118,14 +118,23 @@ namespace ControllerTools.Communication
 		private void DeviceEnumeratorOnRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs runWorkerCompletedEventArgs)
 		{
 			Log.Trace(MethodBase.GetCurrentMethod().Name);
-			var devices = runWorkerCompletedEventArgs.Result as IList<IDeviceConnection>;
+			// A failed scan has no result to read; it updates nothing and is logged.
+			if (runWorkerCompletedEventArgs.Error != null)
+			{
+				Log.Error(runWorkerCompletedEventArgs.Error, "Device enumeration failed");
+			}
+			var devices = runWorkerCompletedEventArgs.Error == null ? runWorkerCompletedEventArgs.Result as IList<IDeviceConnection> : null;
 			if (devices != null)
 			{
-				foreach (var device in _discoveredDevices)
+				// The receiver threads add to the list, so it is read under its lock.
+				lock (_discoveredDevices)
 				{
-					if (_boundDevice == null || _boundDevice == device)
+					foreach (var device in _discoveredDevices)
 					{
-						_deviceRepository.Add(device);
+						if (_boundDevice == null || _boundDevice == device)
+						{
+							_deviceRepository.Add(device);
+						}
 					}
 				}
 			}
@@ -291,6 +300,15 @@ namespace ControllerTools.Communication
 			}
 			//give the devices time to respond
 			Thread.Sleep(timeout);
+			// Adapters opened by this scan that did not answer are closed again, so a later scan
+			// can open them.
+			lock (_discoveredDevices)
+			{
+				foreach (var opened in newList.Where(c => !_discoveredDevices.Contains(c) && !_deviceRepository.GetAllConnections().Contains(c)))
+				{
+					opened.Dispose();
+				}
+			}
 			//purge timed-out connections
 			var connections = _deviceRepository
 				.Get(c => c is UsbSlaveDeviceConnection || c is UsbDeviceConnection)
@@ -332,7 +350,10 @@ namespace ControllerTools.Communication
 			{
 				// Masters are disposed last, after their sub-devices have unregistered their
 				// filters from them.
-				_discoveredDevices.Remove(connection);
+				lock (_discoveredDevices)
+				{
+					_discoveredDevices.Remove(connection);
+				}
 				_deviceRepository.Remove(connection);
 				connection.Dispose();
 			}
@@ -348,7 +369,10 @@ namespace ControllerTools.Communication
 				slave.MasterConnection.UnregisterFilter(slave.PacketFilter);
 			}
 			_deviceRepository.Remove(slave);
-			_discoveredDevices.Remove(slave);
+			lock (_discoveredDevices)
+			{
+				_discoveredDevices.Remove(slave);
+			}
 			slave.Dispose();
 		}
 
@@ -356,9 +380,12 @@ namespace ControllerTools.Communication
 		{
 			// Any packet marks its device as discovered; the check keeps duplicates out of the
 			// list.
-			if (!_discoveredDevices.Contains(device))
+			lock (_discoveredDevices)
 			{
-				_discoveredDevices.Add(device);
+				if (!_discoveredDevices.Contains(device))
+				{
+					_discoveredDevices.Add(device);
+				}
 			}
 		}
 
@@ -371,21 +398,24 @@ namespace ControllerTools.Communication
 				Log.Debug("Creating slave connection instance");
 				var slaveConnection = masterDevice.CreateSlaveConnection(packetReceivedEventArgs.ReceivedPacket.Packet.SourceAddress);
 				IDeviceConnection existingConnection = null;
-				// A new slave instance is built for every unrouted packet. It is replaced by any
-				// discovered device with the same Address, from any master.
-				existingConnection = _discoveredDevices.FirstOrDefault(d => d.Address == slaveConnection.Address);
-				if (existingConnection != null)
+				// A new slave instance is built for every unrouted packet. It is replaced by a
+				// discovered sub-device of the same master with the same Address.
+				lock (_discoveredDevices)
 				{
-					slaveConnection = existingConnection as SlaveDeviceConnection;
-				}
-				else
-				{
-					slaveConnection.LockBus();
-					slaveConnection.StartReceiver();
-					_discoveredDevices.Add(slaveConnection);
-					// The filter makes the master route later packets from this source to the
-					// sub-device instead of raising them as unrouted.
-					masterDevice.RegisterFilter(slaveConnection.PacketFilter, slaveConnection);
+					existingConnection = _discoveredDevices.FirstOrDefault(d => d.Address == slaveConnection.Address && (d as SlaveDeviceConnection)?.MasterConnection == masterDevice);
+					if (existingConnection != null)
+					{
+						slaveConnection = existingConnection as SlaveDeviceConnection;
+					}
+					else
+					{
+						slaveConnection.LockBus();
+						slaveConnection.StartReceiver();
+						_discoveredDevices.Add(slaveConnection);
+						// The filter makes the master route later packets from this source to the
+						// sub-device instead of raising them as unrouted.
+						masterDevice.RegisterFilter(slaveConnection.PacketFilter, slaveConnection);
+					}
 				}
 				// The triggering packet is delivered too, so the first reply is not lost.
 				slaveConnection.ReceivePacket(packetReceivedEventArgs.ReceivedPacket);

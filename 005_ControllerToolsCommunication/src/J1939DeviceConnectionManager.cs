@@ -26,7 +26,7 @@ namespace ControllerTools.Communication
     private CancellationTokenSource _dispatchTaskCancellation;
     private RP121032 _dlaConnection;
     private bool _dispatcherStarted;
-    private IProgress<J1939Message> _messageProgress;
+    private Action<J1939Message> _messageProgress;
     private J1939DeviceEnumerator _deviceEnumeratorService;
     private const string VanscoDataLinkAdapterName = "VE121032";
     /// <summary>
@@ -116,9 +116,9 @@ namespace ControllerTools.Communication
 
     private void DispatchTaskProcedure(CancellationToken token)
     {
-      // Built on a pool thread with no synchronization context, so each report is queued to the
-      // thread pool.
-      _messageProgress = new Progress<J1939Message>(message =>
+      // Each message is dispatched on the receiver thread as it is read, one at a time and in the
+      // order the messages arrived.
+      _messageProgress = message =>
       {
         // Address claims are handled only while polling; the enumerator returns the connection to
         // store for that source address.
@@ -172,7 +172,7 @@ namespace ControllerTools.Communication
             Log.Debug("Message from J1939 SA " + message.SourceAddress + " ignored");
           }
         }
-      });
+      };
       // Releases the receiver's wait; _messageProgress is already set at this point.
       _dispatcherStarted = true;
       if (token.IsCancellationRequested)
@@ -212,6 +212,7 @@ namespace ControllerTools.Communication
       if (commandResult != null)
       {
         Log.Error("RP1210_Set_Message_Filtering_For_J1939 EF00 failed: " + commandResult);
+        ret = false;
       }
       else
       {
@@ -296,7 +297,7 @@ namespace ControllerTools.Communication
           Log.Info("RP1210_ReadMessage - received a J1939 message");
           if (_messageProgress != null)
           {
-            _messageProgress.Report(message2);
+            _messageProgress(message2);
           }
         }
       }

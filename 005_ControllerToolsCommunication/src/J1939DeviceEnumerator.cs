@@ -124,9 +124,9 @@ namespace ControllerTools.Communication
 
         private void _deviceEnumeratorOnRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Result is null when DoWork threw, and the cast leaves devices null, so the
-            // repository is not updated but timeouts are still checked.
-            var devices = e.Result as IList<IDeviceConnection>;
+            // Result cannot be read when DoWork threw, so devices stays null: the repository is
+            // not updated but timeouts are still checked.
+            var devices = e.Error == null ? e.Result as IList<IDeviceConnection> : null;
 
             if(devices != null)
             {
@@ -195,8 +195,12 @@ namespace ControllerTools.Communication
 
             Log.Debug("Starting J1939 device polling");
 
-            // clear the current list of discovered devices
-            _discoveredDevices.Clear();
+            // clear the current list of discovered devices; replies add to it on the receiver
+            // thread, under the same lock
+            lock (_discoveredDevices)
+            {
+                _discoveredDevices.Clear();
+            }
 
             // mark our device enumerator as active
             IsPolling = true;
@@ -215,9 +219,12 @@ namespace ControllerTools.Communication
 
         internal void ReceivedPollingResponse(IDeviceConnection connection)
         {
-            if (!_discoveredDevices.Contains(connection))
+            lock (_discoveredDevices)
             {
-                _discoveredDevices.Add(connection);
+                if (!_discoveredDevices.Contains(connection))
+                {
+                    _discoveredDevices.Add(connection);
+                }
             }
         }
 
@@ -269,9 +276,12 @@ namespace ControllerTools.Communication
                 deviceConnection = connection;
 
                 // make sure the connection is added to our reported connections
-                if(deviceConnection != null && !_discoveredDevices.Contains(deviceConnection))
+                lock (_discoveredDevices)
                 {
-                    _discoveredDevices.Add(deviceConnection);
+                    if(deviceConnection != null && !_discoveredDevices.Contains(deviceConnection))
+                    {
+                        _discoveredDevices.Add(deviceConnection);
+                    }
                 }
             }
 

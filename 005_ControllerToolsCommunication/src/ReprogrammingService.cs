@@ -196,10 +196,11 @@ namespace ControllerTools.Communication
 
             bool isProgrammingSuccessful = false;
 
-            // Flashing runs even if every connect and reboot round failed. Only files with a
-            // lowercase ".hex" extension are processed; any other name returns false without
-            // erasing.
-            isProgrammingSuccessful = Path.GetExtension(softwareFileName) == ".hex" && ProcessHexRecordFile();
+            // Flashing runs only after a connect and reboot round succeeded, and only for files
+            // with a ".hex" extension in any case; any other name returns false without erasing.
+            isProgrammingSuccessful = controllerResetSucessful
+                && string.Equals(Path.GetExtension(softwareFileName), ".hex", StringComparison.OrdinalIgnoreCase)
+                && ProcessHexRecordFile();
 
             // 15 Send disconenct command
             if (isProgrammingSuccessful)
@@ -224,15 +225,8 @@ namespace ControllerTools.Communication
         /// <returns></returns>
         private bool ProcessHexRecordFile()
         {
-            // Erase comes before the file is parsed, so a bad HEX file leaves the erased sectors
-            // empty.
-            if (!DoSectorErase())
-            {
-                Log.Error("Sector erasing failed, aborting reprogramming.");
-                // Abort programming
-                return false;
-            }
-
+            // The file is read in full before the erase, so a bad HEX file leaves the controller
+            // as it was.
             uint fileDataLength, applicationDataLength;
             if (!GetProgrammingFileLength(out applicationDataLength, out fileDataLength))
             {
@@ -247,15 +241,21 @@ namespace ControllerTools.Communication
                 return false;
             }
 
+            if (!DoSectorErase())
+            {
+                Log.Error("Sector erasing failed, aborting reprogramming.");
+                // Abort programming
+                return false;
+            }
+
             // Rounds the block size down to a multiple of 4 and clamps it to 16..248. For example,
-            // a largest record of 30 becomes 28, and one of 255 becomes 248. A size that is
-            // already a multiple of 4 skips this clamp, so it can stay above 248.
+            // a largest record of 30 becomes 28, and one of 252 or 255 becomes 248.
             if ((applicationDataLength & 0x03) != 0)
             {
                 applicationDataLength &= ~0x03u;
-                applicationDataLength = Math.Max(applicationDataLength, MinimumProgramDataRecordLength);
-                applicationDataLength = Math.Min(applicationDataLength, MaximumProgramDataRecordLength);
             }
+            applicationDataLength = Math.Max(applicationDataLength, MinimumProgramDataRecordLength);
+            applicationDataLength = Math.Min(applicationDataLength, MaximumProgramDataRecordLength);
 
             uint transferData = 0;
 

@@ -19,8 +19,8 @@ namespace ControllerTools.Communication
         }
 
         /// <summary>
-        /// Int16 holds ports only up to 32767.
+        /// TCP port of the device, up to 65535.
         /// </summary>
-        public Int16 Port;
+        public Int32 Port;
     }
 }

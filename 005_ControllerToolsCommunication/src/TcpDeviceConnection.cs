@@ -197,13 +197,13 @@ namespace ControllerTools.Communication
 
                 try
                 {
-                    // Shutdown and Close run only on a connected socket. A socket that is already
-                    // disconnected is left as it is.
+                    // Shutdown runs only on a connected socket; a socket that is already
+                    // disconnected is closed all the same.
                     if (this._socket.Connected)
                     {
                         this._socket.Shutdown(SocketShutdown.Both);
-                        this._socket.Close();
                     }
+                    this._socket.Close();
                 }
                 catch (SocketException e)
                 {
@@ -382,7 +382,10 @@ namespace ControllerTools.Communication
         public void RegisterFilter(IPacketFilter filter, IDeviceConnection receiver)
         {
             // The receiver is what filtered packets are delivered to through its ReceivePacket.
-            filters.Add(filter, receiver);
+            lock (filters)
+            {
+                filters.Add(filter, receiver);
+            }
         }
 
         /// <summary>
@@ -392,9 +395,12 @@ namespace ControllerTools.Communication
         /// <param name="filter">The filter that must be removed.</param>
         public void UnregisterFilter(IPacketFilter filter)
         {
-            if (filters.Remove(filter))
+            lock (filters)
             {
-                Log.Info(String.Format("Slave {0} routing filter removed.", filter.ToString()));
+                if (filters.Remove(filter))
+                {
+                    Log.Info(String.Format("Slave {0} routing filter removed.", filter.ToString()));
+                }
             }
         }
 
@@ -582,14 +588,18 @@ namespace ControllerTools.Communication
 
                                 // Walk the collection of filters with their connection to determine
                                 // whether the data needs to be routed to a connection other right now.
-                                foreach (var filter in this.filters)
+                                // Filters are added and removed on other threads under the same lock.
+                                lock (this.filters)
                                 {
-                                    if (filter.Key.Apply(this._currentPacket.Packet))
+                                    foreach (var filter in this.filters)
                                     {
-                                        // Filter matches, redirect the data to our slave connection.
-                                        filter.Value.ReceivePacket(this._currentPacket);
-                                        filtered = true;
-                                        break;
+                                        if (filter.Key.Apply(this._currentPacket.Packet))
+                                        {
+                                            // Filter matches, redirect the data to our slave connection.
+                                            filter.Value.ReceivePacket(this._currentPacket);
+                                            filtered = true;
+                                            break;
+                                        }
                                     }
                                 }
 
@@ -627,10 +637,10 @@ namespace ControllerTools.Communication
         /// <param name="disposing">A value indicating whether this method is disposing externally.</param>
         protected virtual void Dispose(bool disposing)
         {
-            // This only marks the instance as disposed. The socket is shut down only through
-            // Close.
+            // Disposing closes the socket, as Close does.
             if (disposing && !this._disposed)
             {
+                this.Close();
                 this._disposed = true;
             }
         }

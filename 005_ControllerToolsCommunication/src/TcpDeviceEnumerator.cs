@@ -67,8 +67,14 @@ namespace ControllerTools.Communication
         {
             lock (_lock)
             {
-                List<IDeviceConnection> oldDevices = _discoveredDevices.ToList();
-                _discoveredDevices.Clear();
+                List<IDeviceConnection> oldDevices;
+                // The receive thread fills the discovered and sub-device lists under the lock of
+                // _slaveDevices, which is held only while a list is used.
+                lock (_slaveDevices)
+                {
+                    oldDevices = _discoveredDevices.ToList();
+                    _discoveredDevices.Clear();
+                }
 
                 
                 foreach (TcpDeviceConnection expectedDevice in _expectedDevices)
@@ -216,12 +222,16 @@ namespace ControllerTools.Communication
                 Thread.Sleep((int)doWorkEventArgs.Argument);
             }
 
-            foreach (IDeviceConnection slaveConnection in _slaveDevices)
+            // The receive thread adds sub-devices under the same lock.
+            lock (_slaveDevices)
             {
-                discoveredDevices.Add(slaveConnection);
-            }
+                foreach (IDeviceConnection slaveConnection in _slaveDevices)
+                {
+                    discoveredDevices.Add(slaveConnection);
+                }
 
-            _slaveDevices.Clear();
+                _slaveDevices.Clear();
+            }
 
             doWorkEventArgs.Result = discoveredDevices;
 
@@ -235,13 +245,21 @@ namespace ControllerTools.Communication
             object sender, 
             RunWorkerCompletedEventArgs runWorkerCompletedEventArgs)
         {
-            IList<IDeviceConnection> discoveredDevices = runWorkerCompletedEventArgs.Result as IList<IDeviceConnection>;
+            // A failed pass has no result to read, and reports no devices.
+            if (runWorkerCompletedEventArgs.Error != null)
+            {
+                Log.Error(runWorkerCompletedEventArgs.Error, "TCP device enumeration failed");
+            }
+            IList<IDeviceConnection> discoveredDevices = runWorkerCompletedEventArgs.Error == null ? runWorkerCompletedEventArgs.Result as IList<IDeviceConnection> : null;
 
             if (discoveredDevices != null)
             {
-                foreach (IDeviceConnection device in discoveredDevices)
-                {                   
-                    _deviceRepository.Add(device);
+                lock (_slaveDevices)
+                {
+                    foreach (IDeviceConnection device in discoveredDevices)
+                    {                   
+                        _deviceRepository.Add(device);
+                    }
                 }
             }
 
@@ -264,14 +282,17 @@ namespace ControllerTools.Communication
         }
 
         /// <summary>
-        /// Runs on the receive thread and can add to the list while the worker is using it.
+        /// Runs on the receive thread, under the lock the worker holds while it uses the list.
         /// Duplicates are skipped.
         /// </summary>
         void TcpDeviceEnumerator_PacketReceived(IDeviceConnection device, PacketReceivedEventArgs e)
         {
-            if (!_discoveredDevices.Contains(device))
+            lock (_slaveDevices)
             {
-                _discoveredDevices.Add(device);
+                if (!_discoveredDevices.Contains(device))
+                {
+                    _discoveredDevices.Add(device);
+                }
             }
         }
 
@@ -287,25 +308,27 @@ namespace ControllerTools.Communication
                 Log.Info("Creating slave connection instance");
                 SlaveDeviceConnection slaveConnection = tcpDevice.CreateSlaveConnection(packetReceivedEventArgs.ReceivedPacket.Packet.SourceAddress);
                 IDeviceConnection existing = null;
-                // The match is by address only, so a discovered host with the same address would
-                // be picked up here and the cast would give null.
-                existing = _discoveredDevices.FirstOrDefault((d) => d.Address == slaveConnection.Address);
-                if (existing != null)
+                // The match is a sub-device of the same host with the same address.
+                lock (_slaveDevices)
                 {
-                    Log.Info("Slave device already exists.");
-                    slaveConnection = existing as SlaveDeviceConnection;
-                }
-                else
-                {
-                    Log.Info("Starting receiver for the slave device.");
-                    slaveConnection.LockBus();
-                    slaveConnection.StartReceiver();
+                    existing = _discoveredDevices.FirstOrDefault((d) => d.Address == slaveConnection.Address && (d as SlaveDeviceConnection)?.MasterConnection == tcpDevice);
+                    if (existing != null)
+                    {
+                        Log.Info("Slave device already exists.");
+                        slaveConnection = existing as SlaveDeviceConnection;
+                    }
+                    else
+                    {
+                        Log.Info("Starting receiver for the slave device.");
+                        slaveConnection.LockBus();
+                        slaveConnection.StartReceiver();
 
-                    _slaveDevices.Add(slaveConnection);
+                        _slaveDevices.Add(slaveConnection);
 
-                    // Once the filter is registered, later packets from this address go straight
-                    // to the sub-device instead of arriving here as unrouted.
-                    tcpDevice.RegisterFilter(slaveConnection.PacketFilter, slaveConnection);
+                        // Once the filter is registered, later packets from this address go straight
+                        // to the sub-device instead of arriving here as unrouted.
+                        tcpDevice.RegisterFilter(slaveConnection.PacketFilter, slaveConnection);
+                    }
                 }
 				
 				// The triggering packet is forwarded too, so its timestamp and any identity

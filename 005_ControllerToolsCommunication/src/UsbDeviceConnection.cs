@@ -128,8 +128,10 @@ namespace ControllerTools.Communication
 		public bool Send(byte[] data)
 		{
 			uint amountWritten = 0;
-			this.lastStatus = this.deviceConnection.Write(data, data.Length, ref amountWritten);
-			return this.lastStatus == FTDI.FT_STATUS.FT_OK;
+			// The write's own status is returned; the receiver may replace lastStatus meanwhile.
+			var status = this.deviceConnection.Write(data, data.Length, ref amountWritten);
+			this.lastStatus = status;
+			return status == FTDI.FT_STATUS.FT_OK;
 		}
 
 		public bool Read( byte[] data)
@@ -153,8 +155,9 @@ namespace ControllerTools.Communication
             var byteSeg = new StringBuilder();
             // Only the complete portion of the packet's segment is written, not the whole backing
             // array.
-            this.lastStatus = this.deviceConnection.Write(dataSegment.Array, dataSegment.Count, ref count);
-            return this.lastStatus == FTD2XX_NET.FTDI.FT_STATUS.FT_OK;
+            var status = this.deviceConnection.Write(dataSegment.Array, dataSegment.Count, ref count);
+            this.lastStatus = status;
+            return status == FTD2XX_NET.FTDI.FT_STATUS.FT_OK;
         }
 
         public void StartReceiver()
@@ -167,14 +170,21 @@ namespace ControllerTools.Communication
 
 		public void RegisterFilter(IPacketFilter filter, IDeviceConnection redirectReceiver)
 		{
-			// Dictionary.Add throws if the same filter is registered twice.
-			filters.Add(filter, redirectReceiver);
+			// Dictionary.Add throws if the same filter is registered twice. The receiver walks the
+			// filters under the same lock.
+			lock (filters)
+			{
+				filters.Add(filter, redirectReceiver);
+			}
 		}
 
 		public void UnregisterFilter(IPacketFilter filter)
 		{
-			if (filters.Remove(filter))
-				Log.Info($"Slave {filter} routing filter removed.");
+			lock (filters)
+			{
+				if (filters.Remove(filter))
+					Log.Info($"Slave {filter} routing filter removed.");
+			}
 		}
 
         public void ReceivePacket(ReceivedPacket packet)
@@ -307,13 +317,16 @@ namespace ControllerTools.Communication
                             Log.Debug("Packet received from the slave address {0}.", packet.Packet.SourceAddress);
 
 							var appliedFilter = false;
-							foreach (var filter in filters)
+							lock (filters)
 							{
-								if (filter.Key.Apply(packet.Packet))
+								foreach (var filter in filters)
 								{
-									filter.Value.ReceivePacket(packet);
-									appliedFilter = true;
-									break;
+									if (filter.Key.Apply(packet.Packet))
+									{
+										filter.Value.ReceivePacket(packet);
+										appliedFilter = true;
+										break;
+									}
 								}
 							}
 
