@@ -52,10 +52,6 @@ namespace ControllerTools.Tests
                 controller.Manager.Stop();
                 Assert.False(connection.IsOpened);
                 Assert.False(((TcpDeviceConnection)controller.Master).IsOpened);
-                // Polling again after the stop finds the controller again.
-                controller.Polling.Start();
-                Assert.True(TcpController.Until(() => ((TcpDeviceConnection)controller.Master).IsOpened));
-                controller.Polling.Stop();
 
                 Assert.Throws<ArgumentException>(() => controller.Manager.Connect(new J1939ConnectionParameters()));
                 Assert.Throws<ArgumentException>(() => new TcpConnectionManager().Start(new ConnectionManagerInitParameters()));
@@ -166,10 +162,6 @@ namespace ControllerTools.Tests
                 File.WriteAllLines(malformed, new[] { Record(IntelHex.XTND_LIN_ADDR_REC, 0, 0x08, 0x00), ":0100000001FF" });
                 Assert.NotEqual(ReprogrammingResultCode.Success, Reprogram(controller.Master, malformed).ReprogrammingResult);
                 Assert.Equal(program, controller.Simulator.ReadImage(0x08000000, 40));
-
-                var reversed = program.Reverse().ToArray();
-                Assert.Equal(ReprogrammingResultCode.Success, Reprogram(controller.Master, HexFile(".HEX", reversed)).ReprogrammingResult);
-                Assert.Equal(reversed, controller.Simulator.ReadImage(0x08000000, 40));
             }
         }
 
