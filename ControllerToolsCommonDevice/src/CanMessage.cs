@@ -54,37 +54,37 @@ namespace ControllerTools.Common.Device
 
         public bool SetData(Byte[] data)
         {
-            bool ValidData = false;
+            bool validData = false;
 
             // When the data is rejected, Data keeps its previous contents and false is returned.
             if (data.Length <= MaxCANMessageLength)
             {
                 Data = new byte[data.Length];
                 Array.Copy(data, Data, data.Length);
-                ValidData = true;
+                validData = true;
             }
 
-            return ValidData;
+            return validData;
         }
 
 
         public bool SetData(byte[] data, int startIndex, int count)
         {
-            bool ValidData = false;
+            bool validData = false;
 
             // Only count is validated here. A startIndex plus count that runs past the end of data
             // makes Array.Copy throw rather than return false.
             if ((count <= MaxCANMessageLength) && (count >= 0))
             {
-                byte[] ShortArray = new byte[count];
+                byte[] shortArray = new byte[count];
 
-                Array.Copy(data, startIndex, ShortArray, 0, count);
+                Array.Copy(data, startIndex, shortArray, 0, count);
 
-                Data = ShortArray;
-                ValidData = true;
+                Data = shortArray;
+                validData = true;
             }
 
-            return ValidData;
+            return validData;
         }
 
     }

@@ -9,11 +9,11 @@ namespace ControllerTools.Common.Device
     public class CanMessageFormatter : PacketFormatter
     {
         /// <summary>
-        /// Type 36 must match the type CanMessageUnpacker accepts.
+        /// The packet type must match the type CanMessageUnpacker accepts.
         /// </summary>
         public override void CreatePacket(Byte address)
         {
-            Packet = new Packet(36);
+            Packet = new Packet(PacketType.CanMessage);
             Packet.InitializeHeader(address);
         }
 

@@ -4,7 +4,7 @@ namespace ControllerTools.Common.Device
     {
         public override void CreatePacket(byte address)
         {
-            Packet = new Packet((byte)PacketType.CanMessageResponse);
+            Packet = new Packet(PacketType.CanMessageResponse);
             Packet.InitializeHeader(address);
         }
 

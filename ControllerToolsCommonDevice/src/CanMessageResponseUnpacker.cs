@@ -34,7 +34,7 @@ namespace ControllerTools.Common.Device
             {
                 throw new ArgumentNullException("packet");
             }
-            else if (packet.Type != (byte)PacketType.CanMessageResponse)
+            else if (packet.Type != PacketType.CanMessageResponse)
             {
                 throw new ArgumentException("Unexpected packet type found in the validation");
             }

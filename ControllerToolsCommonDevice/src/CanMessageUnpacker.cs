@@ -3,7 +3,7 @@ using System;
 namespace ControllerTools.Common.Device
 {
     /// <summary>
-    /// Reads one CAN record from a type 36 packet payload. The offsets mirror the 14-byte record
+    /// Reads one CAN record from a CanMessage packet payload. The offsets mirror the 14-byte record
     /// that CanMessageFormatter writes.
     /// </summary>
     public static class CanMessageUnpacker
@@ -87,8 +87,8 @@ namespace ControllerTools.Common.Device
                 throw new ArgumentNullException("packet");
             }
 
-            // Type 36 must match the type CanMessageFormatter creates.
-            if (packet.Type != 36)
+            // The type must match the type CanMessageFormatter creates.
+            if (packet.Type != PacketType.CanMessage)
             {
                 throw new ArgumentException("Unexpected packet type found in the validation");
             }

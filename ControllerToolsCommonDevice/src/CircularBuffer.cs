@@ -69,14 +69,7 @@ namespace ControllerTools.Common.Device
                 throw new InsufficientMemoryException("The length of data is too large to fit in the queue.");
             }
 
-            try
-            {
-                AddRange(data, (UInt16)data.Length);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            AddRange(data, (UInt16)data.Length);
         }
 
         public void AddRange(byte[] data, UInt16 count)
@@ -129,50 +122,22 @@ namespace ControllerTools.Common.Device
 
         public byte[] Peek(UInt16 count)
         {
-            try
-            {
-                return InternalPeek(count, false);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            return InternalPeek(count, false);
         }
 
         public byte[] Get(UInt16 count)
         {
-            try
-            {
-                return InternalPeek(count, true);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            return InternalPeek(count, true);
         }
 
         public void Remove()
         {
-            try
-            {
-                InternalPeek(1, true);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            InternalPeek(1, true);
         }
 
         public void Remove(UInt16 count)
         {
-            try
-            {
-                InternalPeek(count, true);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            InternalPeek(count, true);
         }
 
         #endregion

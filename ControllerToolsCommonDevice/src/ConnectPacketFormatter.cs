@@ -16,7 +16,7 @@ namespace ControllerTools.Common.Device
         {
             if (Packet == null)
             {
-                Packet = new Packet(2, MaxPacketLength);
+                Packet = new Packet(PacketType.Connect, MaxPacketLength);
                 Packet.InitializeHeader(address);
             }
         }

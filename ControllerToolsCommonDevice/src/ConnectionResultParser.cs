@@ -3,7 +3,7 @@ using System;
 namespace ControllerTools.Common.Device
 {
     /// <summary>
-    /// Reads the one-byte result of a type 3 connect reply.
+    /// Reads the one-byte result of a ConnectResponse packet.
     /// </summary>
     public class ConnectionResultParser
     {
@@ -40,7 +40,7 @@ namespace ControllerTools.Common.Device
                 throw new ArgumentNullException("packet");
             }
 
-            if (packet.Type != 3)
+            if (packet.Type != PacketType.ConnectResponse)
             {
                 throw new ArgumentException("Unexpected packet type found in the validation");
             }

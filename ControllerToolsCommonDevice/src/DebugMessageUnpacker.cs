@@ -5,7 +5,7 @@ using NLog;
 namespace ControllerTools.Common.Device
 {
     /// <summary>
-    /// Reads debug text from type 37 packets.
+    /// Reads debug text from DebugMessage packets.
     /// </summary>
     public static class DebugMessageUnpacker
     {
@@ -52,7 +52,7 @@ namespace ControllerTools.Common.Device
                 throw new ArgumentNullException("packet");
             }
 
-            if (packet.Type != 37)
+            if (packet.Type != PacketType.DebugMessage)
             {
                 throw new ArgumentException("Unexpected packet type found in the validation");
             }

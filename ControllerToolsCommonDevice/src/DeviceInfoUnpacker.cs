@@ -5,7 +5,7 @@ using System.Text;
 namespace ControllerTools.Common.Device
 {
     /// <summary>
-    /// Reads fields from a type 7 device info payload. Payload length shows what a device sends: 40
+    /// Reads fields from a DeviceInfoResponse payload. Payload length shows what a device sends: 40
     /// bytes for revision A, 60 adds the name, 64 adds the platform ID.
     /// </summary>
     public class DeviceInfoUnpacker
@@ -153,7 +153,7 @@ namespace ControllerTools.Common.Device
                 throw new ArgumentNullException("packet");
             }
 
-            if (packet.Type != 7)
+            if (packet.Type != PacketType.DeviceInfoResponse)
             {
                 throw new ArgumentException("Unexpected packet type found in the validation");
             }

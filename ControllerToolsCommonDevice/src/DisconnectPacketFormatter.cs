@@ -7,13 +7,13 @@ namespace ControllerTools.Common.Device
         public const int MaxPacketLength = 10;
 
         /// <summary>
-        /// Creates the type 11 packet only once. This formatter appends nothing after the header.
+        /// Creates the Disconnect packet only once. This formatter appends nothing after the header.
         /// </summary>
         public override void CreatePacket(Byte address)
         {
             if (Packet == null)
             {
-                Packet = new Packet(11, MaxPacketLength);
+                Packet = new Packet(PacketType.Disconnect, MaxPacketLength);
                 Packet.InitializeHeader(address);
             }
         }

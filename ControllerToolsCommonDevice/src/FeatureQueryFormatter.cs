@@ -21,7 +21,7 @@ namespace ControllerTools.Common.Device
         {
             if (Packet == null)
             {
-                Packet = new Packet(26);
+                Packet = new Packet(PacketType.FeatureQuery);
                 Packet.InitializeHeader(address);
             }
         }

@@ -3,7 +3,7 @@ using System;
 namespace ControllerTools.Common.Device
 {
     /// <summary>
-    /// Reads a type 27 feature reply: the feature ID at bytes 0-1 and the support byte at byte 2.
+    /// Reads a FeatureQueryResponse packet: the feature ID at bytes 0-1 and the support byte at byte 2.
     /// </summary>
     public class FeatureResponseParser
     {
@@ -42,7 +42,7 @@ namespace ControllerTools.Common.Device
                 throw new ArgumentNullException("packet");
             }
 
-            if (packet.Type != 27)
+            if (packet.Type != PacketType.FeatureQueryResponse)
             {
                 throw new ArgumentException("Unexpected packet type found in the validation");
             }

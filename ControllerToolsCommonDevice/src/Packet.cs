@@ -3,8 +3,6 @@ using NLog;
 
 namespace ControllerTools.Common.Device
 {
-    using System;
-    using System.Linq;
     using System.Text;
 
     public class Packet
@@ -35,7 +33,7 @@ namespace ControllerTools.Common.Device
         /// </summary>
         public const Int32 MaxPacketLength = MaxPayloadLength + PayloadOffset + CrcLength;
 
-        private static readonly NLog.Logger Log = NLog.LogManager.GetLogger("Packet");
+        private static readonly Logger Log = LogManager.GetLogger("Packet");
 
         /// <summary>
         /// Current offset for the data buffer
@@ -149,12 +147,12 @@ namespace ControllerTools.Common.Device
         {
             get
             {
-                return this.Data[0];
+                return this.Data[PacketId0Offset];
             }
 
             set
             {
-                this.Data[0] = value;
+                this.Data[PacketId0Offset] = value;
             }
         }
 
@@ -168,12 +166,12 @@ namespace ControllerTools.Common.Device
         {
             get
             {
-                return this.Data[1];
+                return this.Data[PacketId1Offset];
             }
 
             set
             {
-                this.Data[1] = value;
+                this.Data[PacketId1Offset] = value;
             }
         }
 
@@ -206,7 +204,7 @@ namespace ControllerTools.Common.Device
         {
             get
             {
-                return this.Data[3];
+                return this.Data[SlaveAddressOffset];
             }
         }
 
@@ -431,7 +429,7 @@ namespace ControllerTools.Common.Device
 
             Data[0] = 0x43;
             Data[1] = 0x50;
-            Data[3] = slaveAddress;
+            Data[SlaveAddressOffset] = slaveAddress;
             this.currentIndex = PayloadOffset;
         }
 

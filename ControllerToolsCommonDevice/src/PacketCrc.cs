@@ -1,10 +1,7 @@
 using System;
-using System.Linq;
 
 namespace ControllerTools.Common.Device
 {
-    using System;
-
     public class PacketCrc
     {
         /// <summary>

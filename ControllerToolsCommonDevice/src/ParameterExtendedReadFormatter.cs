@@ -6,7 +6,7 @@ namespace ControllerTools.Common.Device
     {
         public override void CreatePacket(byte address)
         {
-            Packet = new Packet(42);
+            Packet = new Packet(PacketType.ParameterExtendedReadRequest);
             Packet.InitializeHeader(address);
         }
 

@@ -95,8 +95,7 @@ namespace ControllerTools.Common.Device
 				}
 
 				// using UTF is OK here, because device names should only contain ASCII characters
-				var stringReturned = System.Text.Encoding.UTF8.GetString(DeviceName, 0, iteration);
-				return stringReturned;
+				return Encoding.UTF8.GetString(DeviceName, 0, iteration);
 			}
 
 			return String.Empty;

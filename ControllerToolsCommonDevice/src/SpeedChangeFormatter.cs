@@ -6,7 +6,7 @@ namespace ControllerTools.Common.Device
     {
         public override void CreatePacket(Byte address)
         {
-            Packet = new Packet(34);
+            Packet = new Packet(PacketType.SpeedChangeRequest);
             Packet.InitializeHeader(address);
         }
         

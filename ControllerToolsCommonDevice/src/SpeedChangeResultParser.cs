@@ -3,7 +3,7 @@ using System;
 namespace ControllerTools.Common.Device
 {
     /// <summary>
-    /// Parses a type 35 speed change result.
+    /// Parses a SpeedChangeResponse packet.
     /// </summary>
     public class SpeedChangeResultParser
     {
@@ -39,7 +39,7 @@ namespace ControllerTools.Common.Device
                 throw new ArgumentNullException("packet");
             }
 
-            if (packet.Type != 35)
+            if (packet.Type != PacketType.SpeedChangeResponse)
             {
                 throw new ArgumentException("Unexpected packet type found in the validation");
             }
