@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -511,7 +512,7 @@ namespace ControllerTools.Common.Configuration
                             // The id is logged only if it came before includeInList in the
                             // attribute order; otherwise an empty string is logged.
                             Log.Error("Failed to parse the {0} node for parameter {1}", ParamIncludeInList, id.HasValue ? id.Value.ToString(CultureInfo.InvariantCulture) : string.Empty);
-                            throw new InvalidConfigurationException(string.Format("Could not parse the includeInList attribute"), GetType().FullName);
+                            throw new InvalidConfigurationException("Could not parse the includeInList attribute", GetType().FullName);
                         }
                         break;
                     case ParamTargetDevice:
@@ -521,7 +522,7 @@ namespace ControllerTools.Common.Configuration
                         }
                         else
                         {
-                            throw new InvalidConfigurationException(string.Format("Target device name must be specified with device attribute."), GetType().FullName);                            
+                            throw new InvalidConfigurationException("Target device name must be specified with device attribute.", GetType().FullName);                            
                         }
                         break;
                     case ParamReadOnly:
@@ -578,7 +579,7 @@ namespace ControllerTools.Common.Configuration
                             break;
                         default:
                             // Child nodes other than description are accepted only as "value"
-                            // under an ENUMERATION or "element" under a STRUCT; any other
+                            // under an Enumeration or "element" under a Struct; any other
                             // combination is rejected with the parameter id and name in the
                             // message.
                             if ((type.Value != ParameterType.Enumeration || childNode.LocalName != "value") &&
@@ -591,7 +592,7 @@ namespace ControllerTools.Common.Configuration
                 } // end foreach
             } // end if
 
-            // The descriptor is built from the parsed type and numeric subtype; for BOOLEAN it is
+            // The descriptor is built from the parsed type and numeric subtype; for Boolean it is
             // replaced by a fresh BooleanParameterDescriptor with the same id and name, so any
             // state set on the first instance is dropped before the specifics are applied.
             descriptor = CreateDescriptorForType(type.Value, numericType, id.Value, name);
@@ -681,8 +682,8 @@ namespace ControllerTools.Common.Configuration
                     descriptor = new BooleanParameterDescriptor(id, name);
                     break;
                 case ParameterType.Numeric:
-                    // numericType must have a value whenever type is NUMERIC; parseParameterType
-                    // only returns NUMERIC from the second branch, where it also sets the subtype.
+                    // numericType must have a value whenever type is Numeric; parseParameterType
+                    // only returns Numeric from the second branch, where it also sets the subtype.
                     descriptor = new NumericParameterDescriptor(numericType.Value, id, name);
                     break;
                 case ParameterType.String:
@@ -870,7 +871,7 @@ namespace ControllerTools.Common.Configuration
                             {
                                 Log.Error("Failed to parse the {0} node for element {1}", attr.Name, name);
                                 throw new InvalidConfigurationException(
-                                    string.Format("Could not parse the includeInList attribute"),
+                                    "Could not parse the includeInList attribute",
                                     GetType().FullName);
                             }
                             break;
@@ -1045,7 +1046,7 @@ namespace ControllerTools.Common.Configuration
             sbyte tmp;
             if (sbyte.TryParse(value, out tmp))
             {
-                descriptor.SetMinValue((long)tmp);
+                descriptor.SetMinValue(tmp);
             }
         }
         private void ParseMaxValueSigned8(NumericParameterDescriptor descriptor, string value)
@@ -1053,7 +1054,7 @@ namespace ControllerTools.Common.Configuration
             sbyte tmp;
             if (sbyte.TryParse(value, out tmp))
             {
-                descriptor.SetMaxValue((long)tmp);
+                descriptor.SetMaxValue(tmp);
             }
         }
         private void ParseMinValueSigned16(NumericParameterDescriptor descriptor, string value)
@@ -1061,7 +1062,7 @@ namespace ControllerTools.Common.Configuration
             short tmp;
             if (short.TryParse(value, out tmp))
             {
-                descriptor.SetMinValue((long)tmp);
+                descriptor.SetMinValue(tmp);
             }
         }
         private void ParseMaxValueSigned16(NumericParameterDescriptor descriptor, string value)
@@ -1069,7 +1070,7 @@ namespace ControllerTools.Common.Configuration
             short tmp;
             if (short.TryParse(value, out tmp))
             {
-                descriptor.SetMaxValue((long)tmp);
+                descriptor.SetMaxValue(tmp);
             }
         }
         private void ParseMinValueSigned32(NumericParameterDescriptor descriptor, string value)
@@ -1077,7 +1078,7 @@ namespace ControllerTools.Common.Configuration
             int tmp;
             if (int.TryParse(value, out tmp))
             {
-                descriptor.SetMinValue((long)tmp);
+                descriptor.SetMinValue(tmp);
             }
         }
         private void ParseMaxValueSigned32(NumericParameterDescriptor descriptor, string value)
@@ -1085,7 +1086,7 @@ namespace ControllerTools.Common.Configuration
             int tmp;
             if (int.TryParse(value, out tmp))
             {
-                descriptor.SetMaxValue((long)tmp);
+                descriptor.SetMaxValue(tmp);
             }
         }
         private void ParseMinValueSigned64(NumericParameterDescriptor descriptor, string value)
@@ -1219,7 +1220,7 @@ namespace ControllerTools.Common.Configuration
                         }
                         else
                         {
-                            throw new InvalidConfigurationException(string.Format("Could not parse minLength, expected integer"), GetType().FullName);
+                            throw new InvalidConfigurationException("Could not parse minLength, expected integer", GetType().FullName);
                         }
                         break;
                     case "maxLength":
@@ -1230,7 +1231,7 @@ namespace ControllerTools.Common.Configuration
                         }
                         else
                         {
-                            throw new InvalidConfigurationException(string.Format("Could not parse maxLength, expected integer"), GetType().FullName);
+                            throw new InvalidConfigurationException("Could not parse maxLength, expected integer", GetType().FullName);
                         }
                         break;
                     default:
@@ -1314,11 +1315,11 @@ namespace ControllerTools.Common.Configuration
             }
         }
 
-        private void ParseCommDeviceSection(XmlNode featureNode)
+        private void ParseCommDeviceSection(XmlNode commDeviceNode)
         {
             int commId = 0;
             bool parsedValue = false;
-            foreach (XmlAttribute attr in featureNode.Attributes)
+            foreach (XmlAttribute attr in commDeviceNode.Attributes)
             {
                 switch (attr.LocalName)
                 {
@@ -1331,7 +1332,7 @@ namespace ControllerTools.Common.Configuration
                         }
                         break;
                     default:
-                        throw new UnknownAttributeException(featureNode.LocalName, attr.LocalName, GetType().FullName);
+                        throw new UnknownAttributeException(commDeviceNode.LocalName, attr.LocalName, GetType().FullName);
                 }
             }
             _configuration.CommDeviceID = commId;
@@ -1347,7 +1348,7 @@ namespace ControllerTools.Common.Configuration
         /// </summary>
         /// <param name="iconNode"></param>
         /// <returns></returns>
-        private System.Drawing.Icon ParseTaskbarIconNode(XmlNode iconNode)
+        private Icon ParseTaskbarIconNode(XmlNode iconNode)
         {
             byte[] decodedBytes = Convert.FromBase64String(iconNode.InnerText.Trim());
 
@@ -1368,7 +1369,7 @@ namespace ControllerTools.Common.Configuration
         {
             // Unlike the icon text, the logo text is not trimmed before decoding. Invalid base64
             // throws FormatException, which is not wrapped in a configuration error.
-            byte[] decodedBytes = System.Convert.FromBase64String(logoNode.InnerText);
+            byte[] decodedBytes = Convert.FromBase64String(logoNode.InnerText);
 
             var memoryStream = new MemoryStream(decodedBytes);
 
@@ -1378,7 +1379,7 @@ namespace ControllerTools.Common.Configuration
 
             //this takes the bitmap and writes it to a memory stream
             var stream = new MemoryStream();
-            newImage.Save(stream, System.Drawing.Imaging.ImageFormat.Bmp);
+            newImage.Save(stream, ImageFormat.Bmp);
 
             return newImage;
         }
@@ -1392,33 +1393,33 @@ namespace ControllerTools.Common.Configuration
             }
 
             Log.Debug("Parsing the backColor attribute");
-            XmlAttribute XmlAtr = logoNode.Attributes["backColor"];
+            XmlAttribute backColorAttribute = logoNode.Attributes["backColor"];
             // nothing to do either if backColor is not among the attributes
-            if (XmlAtr == null)
+            if (backColorAttribute == null)
             {
                 return;
             }
-            string TmpString = XmlAtr.Value;
+            string backColor = backColorAttribute.Value;
 
             // The pattern is not anchored, so the first three comma-separated digit groups
             // anywhere in the text are used, for example "10,20,30" gives R=10, G=20, B=30.
             var colorRegEx = new Regex(@"(\d+),(\d+),(\d+)");
 
-            if (colorRegEx.IsMatch(TmpString))
+            if (colorRegEx.IsMatch(backColor))
             {
-                Match MatchResult = colorRegEx.Match(TmpString);
+                Match match = colorRegEx.Match(backColor);
 
-                string R = MatchResult.Groups[1].Value;
-                string G = MatchResult.Groups[2].Value;
-                string B = MatchResult.Groups[3].Value;
+                string red = match.Groups[1].Value;
+                string green = match.Groups[2].Value;
+                string blue = match.Groups[3].Value;
 
                 // The alpha value is fixed at 1 out of 255. Each channel must be within 0 to 255,
                 // or FromArgb throws.
-                _configuration.LogoBackColor = System.Drawing.Color.FromArgb(1, int.Parse(R), int.Parse(G), int.Parse(B));
+                _configuration.LogoBackColor = Color.FromArgb(1, int.Parse(red), int.Parse(green), int.Parse(blue));
             }
             else
             {
-                Log.Fatal("Invalid Input for the backColor attribute:  " + TmpString);
+                Log.Fatal("Invalid Input for the backColor attribute:  " + backColor);
                 throw new InvalidConfigurationException("Invalid backColor attribute", typeof(XmlConfigurationParser).FullName);
             }
 
@@ -1694,7 +1695,7 @@ namespace ControllerTools.Common.Configuration
             if (!id.HasValue)
             {
                 throw new InvalidConfigurationException(
-                    string.Format("Missing parameter identifier in dataPoint definition"),
+                    "Missing parameter identifier in dataPoint definition",
                     typeof(XmlConfigurationParser).FullName);
             }
             else
