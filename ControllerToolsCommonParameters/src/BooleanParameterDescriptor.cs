@@ -27,13 +27,13 @@ namespace ControllerTools.Common.Parameters {
         }
 
         public override string Validate(ControllerParameter parameter) {
-            var stringParameter = parameter as BooleanParameter;
+            var booleanParameter = parameter as BooleanParameter;
             // Parameters of any other type are rejected with an exception rather than an error
             // message.
-            if (stringParameter != null) {
-                return Validate(stringParameter);
+            if (booleanParameter != null) {
+                return Validate(booleanParameter);
             }
-                throw new System.ArgumentException("Incorrect type of parameter");
+            throw new System.ArgumentException("Incorrect type of parameter");
         }
 
         /// <summary>

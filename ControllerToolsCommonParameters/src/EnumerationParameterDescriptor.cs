@@ -24,9 +24,9 @@ namespace ControllerTools.Common.Parameters {
         }
 
         public override string Validate(ControllerParameter parameter) {
-            var eParameter = parameter as EnumerationParameter;
-            if (eParameter != null) {
-                return Validate(eParameter);
+            var enumerationParameter = parameter as EnumerationParameter;
+            if (enumerationParameter != null) {
+                return Validate(enumerationParameter);
             } else throw new System.InvalidOperationException(
                 $"Cannot validate instance of provided type ({parameter?.GetType().FullName ?? "null"})");
         }

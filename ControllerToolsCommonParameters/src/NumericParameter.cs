@@ -64,11 +64,9 @@ namespace ControllerTools.Common.Parameters {
                 // Cleared first so a shorter input leaves zeros in the upper bytes instead of earlier
                 // data.
                 Array.Clear(_sized, 0, _sized.Length);
-                var expected = Math.Min(Descriptor.Size, _sized.Length);
-
                 // The count is limited by the input left after offset, so short input is zero-padded
                 // rather than throwing.
-                expected = Math.Min(Descriptor.Size, bytes.Length - offset);
+                var expected = Math.Min(Descriptor.Size, bytes.Length - offset);
             
                 Array.Copy(bytes, offset, _sized, 0, expected);
                 object val = null;
@@ -292,9 +290,9 @@ namespace ControllerTools.Common.Parameters {
         /// </summary>
         public override string GetValueString() {
             var descriptorInstance = Descriptor;
-            var bitOffset = descriptorInstance.ScaleFactor;
+            var scaleFactor = descriptorInstance.ScaleFactor;
             // A zero scale factor gives empty text here, and reading Value would divide by zero.
-            if (bitOffset == 0.0M) {
+            if (scaleFactor == 0.0M) {
                 return string.Empty;
             }
             var units = descriptorInstance.Units;

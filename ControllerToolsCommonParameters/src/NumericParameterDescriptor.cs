@@ -171,9 +171,8 @@ namespace ControllerTools.Common.Parameters {
         public Decimal ScaleFactor {
             get {
                 // 10 raised to Scale; Scale 3 gives 1000, and a negative Scale floors to 0.
-                var actualRange = Convert.ToDecimal(Math.Floor(Math.Pow(10.0d, Scale)));
-                return actualRange;
-                                }
+                return Convert.ToDecimal(Math.Floor(Math.Pow(10.0d, Scale)));
+            }
         } 
 
         /// <summary>
@@ -305,8 +304,7 @@ namespace ControllerTools.Common.Parameters {
 
             // The range is checked against raw stored bytes, so the limits are raw unscaled
             // integers.
-            var result = !CheckRange(parameter) ? "Out of range" : null;
-            return result;
+            return !CheckRange(parameter) ? "Out of range" : null;
         }
 
         public override string Validate(ControllerParameter parameter) {
@@ -343,8 +341,8 @@ namespace ControllerTools.Common.Parameters {
 
             // Negative values are sign-extended with 0xFF bytes; a 1-byte 0x80 becomes -128.
             if (asLargeArray.Length > asBytes.Length && highOrderBit == 1) {
-                var initalSize = asBytes.Length;
-                for (var x = initalSize; x < asLargeArray.Length; x++) {
+                var initialSize = asBytes.Length;
+                for (var x = initialSize; x < asLargeArray.Length; x++) {
                     asLargeArray.SetValue((byte)0xff,x);
                 }
             }

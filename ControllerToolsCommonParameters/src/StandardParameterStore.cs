@@ -6,7 +6,7 @@ namespace ControllerTools.Common.Parameters {
     public class StandardParameterStore : IParameterStoreService {
         #region Members
         private IList<ControllerParameter> _parameters;
-        private static readonly NLog.Logger Log = NLog.LogManager.GetLogger("StandardParameterStore");
+        private static readonly Logger Log = LogManager.GetLogger("StandardParameterStore");
         #endregion
         #region Constructor
         public StandardParameterStore() {

@@ -41,9 +41,9 @@ namespace ControllerTools.Common.Parameters
         lock ( _lock )
         {
           var vals = new List<object>();
-          foreach( var E in Elements )
+          foreach( var element in Elements )
           {
-            vals.Add( E.Value );
+            vals.Add( element.Value );
           }
           return vals;
         }
@@ -127,9 +127,6 @@ namespace ControllerTools.Common.Parameters
     /// <returns></returns>
     public override bool SetValue( string newValue )
     {
-      lock ( _lock )
-      {
-      }
       return false;
     }
 
@@ -167,9 +164,7 @@ namespace ControllerTools.Common.Parameters
 
     public override string Validate()
     {
-      string error = null;
-
-      return error;
+      return null;
     }
 
     private string Validate(StructParameter parameter)
@@ -179,11 +174,11 @@ namespace ControllerTools.Common.Parameters
         return "Unable to retrieve/set value";
       }
 
-      var param = parameter.Elements;
+      var elements = parameter.Elements;
 
       // A count mismatch throws instead of returning a message, since elements could not be paired
       // by index.
-      if ( Elements.Count != param.Count )
+      if ( Elements.Count != elements.Count )
       {
         throw new ArgumentException( "The struct parameter elements do not match the struct descriptor elements." );
       }
@@ -191,7 +186,7 @@ namespace ControllerTools.Common.Parameters
       // from a child counts as valid.
       for ( int i = 0; i < Elements.Count(); i++ )
       {
-        var result = Elements[i].Validate( param[i] );
+        var result = Elements[i].Validate( elements[i] );
         if ( !String.IsNullOrEmpty( result ) )
         {
           return result;
@@ -202,10 +197,10 @@ namespace ControllerTools.Common.Parameters
 
     public override string Validate( ControllerParameter parameter )
     {
-      var p = parameter as StructParameter;
-      if ( p != null )
+      var structParameter = parameter as StructParameter;
+      if ( structParameter != null )
       {
-        return Validate( p );
+        return Validate( structParameter );
       }
       else
       throw new ArgumentException("Can only process StructParameter types", "parameter");
