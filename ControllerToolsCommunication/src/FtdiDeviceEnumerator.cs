@@ -258,7 +258,7 @@ namespace ControllerTools.Communication
 								}
 								else
 								{
-									//this is an unboudn device, so close it.
+									//this is an unbound device, so close it.
 									Log.Debug("Closing unbound device.");
 									// While a device is bound, any other open adapter is closed
 									// and removed from the repository.
@@ -271,7 +271,7 @@ namespace ControllerTools.Communication
 						{
 							//query for any slave devices
 							instance.LockBus();
-							var request = new Packet(6);
+							var request = new Packet(PacketType.DeviceInfoRequest);
 							request.InitializeHeader();
 							request.Append((byte)1);
 							request.UpdateLength();
@@ -331,7 +331,7 @@ namespace ControllerTools.Communication
 					}
 				}
 			}
-			//remvoe any slaves of timed out masters
+			//remove any slaves of timed out masters
 			var slaves = _deviceRepository
 				.Get(c => c is UsbSlaveDeviceConnection)
 				.ToList();

@@ -16,18 +16,18 @@ namespace ControllerTools.Communication
 		public const ushort J1939RequestMessagePgn = 0xEA00;
 		public const ushort J1939ClaimAddressMessagePgn = 0xEE00;
 		/// <summary>
-		/// 61184 is 0xEF00, the PGN that carries device packets in both directions.
+		/// The PGN that carries device packets in both directions.
 		/// </summary>
-		public const ushort J1939Ef00MessagePgn = 61184;
+		public const ushort J1939Ef00MessagePgn = 0xEF00;
 
 		public static readonly byte[] J1939NameMessage = new byte[] { 0xF9, 0, 0, 0x60, 0x49, 0, 0x81, 0, 0, 0 };
 		public static readonly byte[] J1939PgnEF00FilterMessage = new byte[] { 1, 0, 0xEF, 0, 0, 0, 0 };
 		public static readonly byte[] J1939PgnEE00FilterMessage = new byte[] { 1, 0, 0xEE, 0, 0, 0, 0 };
 
-		public static void transmit_claim_address_request_message(RP121032 J1939inst)
+		public static void TransmitClaimAddressRequestMessage(RP121032 j1939Instance)
 		{
 			byte[] msg = GetClaimAddressRequest();
-			RP1210_Returns ret = J1939inst.RP1210_SendMessage(msg, (short)msg.Length, 0, 1);
+			RP1210_Returns ret = j1939Instance.RP1210_SendMessage(msg, (short)msg.Length, 0, 1);
 			if (ret != RP1210_Returns.NO_ERRORS)
 			{
 				System.Diagnostics.Debug.WriteLine("Error transmitting request message: " + ret);
@@ -51,8 +51,7 @@ namespace ControllerTools.Communication
 			message.dataLength = 3;
 			message.data = data;
 			message.PGN = J1939RequestMessagePgn;
-			byte[] encodedMessage = RP121032.EncodeJ1939Message(message);
-			return encodedMessage;
+			return RP121032.EncodeJ1939Message(message);
 		}
 	}
 }

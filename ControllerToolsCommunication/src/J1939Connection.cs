@@ -13,8 +13,8 @@ namespace ControllerTools.Communication
   public class J1939Connection : IDeviceConnection
   {
     private static readonly Logger Log = LogManager.GetLogger("J1939Connection");
-    private static readonly Logger PacketLog = NLog.LogManager.GetLogger("J1939");
-    public const byte J1939PelsalixPropriataryMessageIdentifierByte = 0x0;
+    private static readonly Logger PacketLog = LogManager.GetLogger("J1939");
+    public const byte J1939PelsalixProprietaryMessageIdentifierByte = 0x0;
     private J1939DeviceConnectionManager _connectionManager;
 
     public DateTime LastReceived { get; set; }
@@ -58,24 +58,24 @@ namespace ControllerTools.Communication
       var buffer = data.GetCompletePortion();
 
       //the J1939 stack uses the first byte for PELSALIX packets
-      var epanetBuffer = new byte[buffer.Count + 1];
+      var messageBuffer = new byte[buffer.Count + 1];
       // The dispatcher drops EF00 payloads whose first byte differs, so both sides must use this
       // constant.
-      epanetBuffer[0] = J1939PelsalixPropriataryMessageIdentifierByte;
-      Array.Copy(buffer.Array, buffer.Offset, epanetBuffer, 1, buffer.Count);
+      messageBuffer[0] = J1939PelsalixProprietaryMessageIdentifierByte;
+      Array.Copy(buffer.Array, buffer.Offset, messageBuffer, 1, buffer.Count);
 
       J1939Message message = new J1939Message();
       message.SourceAddress = (byte)J1939.ServiceToolSourceAddress;
       message.Priority = 6;
       message.DestinationAddress = DestinationAddress;
-      message.dataLength = (ushort)epanetBuffer.Length;
-      message.data = epanetBuffer;
+      message.dataLength = (ushort)messageBuffer.Length;
+      message.data = messageBuffer;
       message.PGN = J1939.J1939Ef00MessagePgn;
 
-      epanetBuffer = RP121032.EncodeJ1939Message(message);
+      messageBuffer = RP121032.EncodeJ1939Message(message);
       bool ret = false;
       PacketLog.Debug("Sending packet {0}", data.ToString());
-      if (_connectionManager.Write(epanetBuffer))
+      if (_connectionManager.Write(messageBuffer))
       {
         Log.Debug("J1939 Message sent successfully");
         ret = true;
@@ -115,7 +115,6 @@ namespace ControllerTools.Communication
 
     public void LockBus()
     {
-      ;
     }
 
     public void RegisterFilter(IPacketFilter filter, IDeviceConnection receiver)
@@ -137,10 +136,10 @@ namespace ControllerTools.Communication
       } 
 
       //Check for device info
-      if (packet.Packet.Type == (byte)PacketType.DeviceInfoResponse)
+      if (packet.Packet.Type == PacketType.DeviceInfoResponse)
       {
         // Bus controllers sit behind no master, so the sub-device address is 0.
-        ControllerInformation.SlaveAddress = (byte)0;
+        ControllerInformation.SlaveAddress = 0;
         ControllerInformation.SerialNumber = DeviceInfoUnpacker.GetSerialNumber(packet.Packet);
         ControllerInformation.SoftwarePartNumber = DeviceInfoUnpacker.GetSoftwarePartNumber(packet.Packet);
         ControllerInformation.SoftwareVersion = DeviceInfoUnpacker.GetSoftwareVersion(packet.Packet);
@@ -151,7 +150,7 @@ namespace ControllerTools.Communication
 
       PacketLog.Debug("Packet Received: {0}", packet.Packet.ToString());
 
-      if (packet.Packet.Type == (byte)PacketType.DebugMessage)
+      if (packet.Packet.Type == PacketType.DebugMessage)
       {
         var message = DebugMessageUnpacker.GetMessage(packet.Packet);
         if (DebugMessageReceived != null)

@@ -26,7 +26,7 @@ namespace ControllerTools.Communication
     private CancellationTokenSource _dispatchTaskCancellation;
     private RP121032 _dlaConnection;
     private bool _dispatcherStarted;
-    private Action<J1939Message> _messageProgress;
+    private Action<J1939Message> _messageHandler;
     private J1939DeviceEnumerator _deviceEnumeratorService;
     private const string VanscoDataLinkAdapterName = "VE121032";
     /// <summary>
@@ -64,9 +64,8 @@ namespace ControllerTools.Communication
     {
       // uint times int promotes to long, so the product does not wrap. Timestamp 1000 with weight
       // 1000 gives 10,000,000 ticks, one second after DateTime.MinValue.
-      var milisecondsSince1008 = timestamp*_timestampWeight*10L;
-      var date = new DateTime(milisecondsSince1008);
-      return date;
+      var ticks = timestamp*_timestampWeight*10L;
+      return new DateTime(ticks);
     }
 
     /// <summary>
@@ -118,7 +117,7 @@ namespace ControllerTools.Communication
     {
       // Each message is dispatched on the receiver thread as it is read, one at a time and in the
       // order the messages arrived.
-      _messageProgress = message =>
+      _messageHandler = message =>
       {
         // Address claims are handled only while polling; the enumerator returns the connection to
         // store for that source address.
@@ -141,27 +140,27 @@ namespace ControllerTools.Communication
           IDeviceConnection existing;
           if (_j1939Connections.TryGetValue(message.SourceAddress, out existing))
           {
-            var packet2 = new ReceivedPacket();
+            var receivedPacket = new ReceivedPacket();
             // Only payloads carrying the identifier byte prepended by J1939Connection.Send are
             // packets. That byte is skipped when rebuilding.
-            if (message.data[0] != J1939Connection.J1939PelsalixPropriataryMessageIdentifierByte)
+            if (message.data[0] != J1939Connection.J1939PelsalixProprietaryMessageIdentifierByte)
             {
               return;
             }
             for (int i = 1; i < message.dataLength; i++)
             {
-              packet2.Packet.Append(message.data[i]);
+              receivedPacket.Packet.Append(message.data[i]);
             }
 
             // An incomplete packet is still delivered, but without a receive time, so LastReceived
             // does not advance.
-            if (packet2.Packet.IsComplete)
+            if (receivedPacket.Packet.IsComplete)
             {
               Log.Debug("EF00 received a complete message");
-              packet2.ReceiveComplete();
+              receivedPacket.ReceiveComplete();
             }
 
-            existing.ReceivePacket(packet2);
+            existing.ReceivePacket(receivedPacket);
             if (_deviceEnumeratorService.IsPolling)
             {
               _deviceEnumeratorService.ReceivedPollingResponse(existing);
@@ -173,7 +172,7 @@ namespace ControllerTools.Communication
           }
         }
       };
-      // Releases the receiver's wait; _messageProgress is already set at this point.
+      // Releases the receiver's wait; _messageHandler is already set at this point.
       _dispatcherStarted = true;
       if (token.IsCancellationRequested)
       {
@@ -293,11 +292,11 @@ namespace ControllerTools.Communication
 
         if (buffer != null)
         {
-          var message2 = RP121032.DecodeJ1939Message(buffer);
+          var message = RP121032.DecodeJ1939Message(buffer);
           Log.Info("RP1210_ReadMessage - received a J1939 message");
-          if (_messageProgress != null)
+          if (_messageHandler != null)
           {
-            _messageProgress(message2);
+            _messageHandler(message);
           }
         }
       }

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Threading;
 using ControllerTools.Common.Device;
 using NLog;
-using Convert = System.Convert;
 
 namespace ControllerTools.Communication
 {
@@ -238,7 +237,7 @@ namespace ControllerTools.Communication
             IDeviceConnection deviceConnection = null;
 
             // handle the claim address messages
-            if(message.PGN == 60928) // claim address
+            if(message.PGN == J1939.J1939ClaimAddressMessagePgn)
             {
                 // calculate the manufacturer code
                 uint mfg = (uint)((message.data[2] & 0xE0) >> 5);
@@ -295,7 +294,7 @@ namespace ControllerTools.Communication
         private static void TransmitDeviceInfoRequest(IDeviceConnection connection)
         {
             // build the device info request
-            var deviceInfoRequest = new Packet(0x06);
+            var deviceInfoRequest = new Packet(PacketType.DeviceInfoRequest);
 
             // The order matters: the length is updated after the payload is appended, and the CRC
             // is applied last so that it covers the final header and length.

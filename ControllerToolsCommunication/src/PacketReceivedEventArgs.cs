@@ -10,9 +10,9 @@ namespace ControllerTools.Communication
 	{
 		public readonly ReceivedPacket ReceivedPacket;
     
-		public PacketReceivedEventArgs(ReceivedPacket p)
+		public PacketReceivedEventArgs(ReceivedPacket receivedPacket)
 		{
-			ReceivedPacket = p;
+			ReceivedPacket = receivedPacket;
 		}
 	}
 }

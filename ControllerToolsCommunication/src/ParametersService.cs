@@ -103,7 +103,7 @@ namespace ControllerTools.Communication
                 {
                     Status = ServiceStatus.WaitingForResult;
 
-                    // Any packet of type 31 or 33 wakes this wait, so a reply meant for a read can
+                    // Any read or set result packet wakes this wait, so a reply meant for a read can
                     // complete a set, and the other way round.
                     if (receiveEvent.Wait(SetTimeout))
                     {
@@ -226,8 +226,8 @@ namespace ControllerTools.Communication
             {
                 // Only these two packet types are taken as results; every other packet type is
                 // dropped here.
-                if (packetReceivedEventArgs.ReceivedPacket.Packet.Type == 31 ||
-                    packetReceivedEventArgs.ReceivedPacket.Packet.Type == 33)
+                if (packetReceivedEventArgs.ReceivedPacket.Packet.Type == PacketType.ReadParameterResult ||
+                    packetReceivedEventArgs.ReceivedPacket.Packet.Type == PacketType.SetParameterResult)
                 {
                     resultsPacket = packetReceivedEventArgs.ReceivedPacket;
                     receiveEvent.Set();

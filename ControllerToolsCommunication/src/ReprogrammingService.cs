@@ -179,30 +179,30 @@ namespace ControllerTools.Communication
 
             // Up to three connect-and-reboot rounds. A round stops early when both steps succeed.
             int allowedRetries = 3;
-            bool controllerResetSucessful = false;
+            bool controllerResetSuccessful = false;
 
             do
             {
                 //      2 Attempt a connect (multiple attempts?)
-                controllerResetSucessful = DoConnectOperation();
+                controllerResetSuccessful = DoConnectOperation();
 
                 //      3 send a reboot command (delay (5 seconds?) waiting for the reboot message)
-                if (controllerResetSucessful)
+                if (controllerResetSuccessful)
                 {
-                    controllerResetSucessful = DoControllerReboot();
+                    controllerResetSuccessful = DoControllerReboot();
                 }
             }
-            while (--allowedRetries > 0 && !controllerResetSucessful);
+            while (--allowedRetries > 0 && !controllerResetSuccessful);
 
             bool isProgrammingSuccessful = false;
 
             // Flashing runs only after a connect and reboot round succeeded, and only for files
             // with a ".hex" extension in any case; any other name returns false without erasing.
-            isProgrammingSuccessful = controllerResetSucessful
+            isProgrammingSuccessful = controllerResetSuccessful
                 && string.Equals(Path.GetExtension(softwareFileName), ".hex", StringComparison.OrdinalIgnoreCase)
                 && ProcessHexRecordFile();
 
-            // 15 Send disconenct command
+            // 15 Send disconnect command
             if (isProgrammingSuccessful)
             {
                 return SendDisconnect();
@@ -286,8 +286,8 @@ namespace ControllerTools.Communication
                     Log.Error("Failed to send programming data record with address {0} and length {1}",
                         transferData.ToString("X8"), applicationDataLength.ToString());
                 }
-                // Reaching zero means the last try failed too. A success on the third try still
-                // leaves zero here, so that block is treated as a failure.
+                // Reaching zero means the last try failed too; a success on the third try leaves
+                // one here.
                 if (allowedRetries == 0)
                 {
                     Log.Error("Failed to send all the data. Aborting...");
@@ -537,9 +537,8 @@ namespace ControllerTools.Communication
                         Log.Debug("received the connect response");
                         receiveEvent.Reset();
                         Status = ReprogrammingStatus.Connected;
-                        ConnectResultCode result =
+                        ConnectionResult =
                             (ConnectResultCode) ConnectionResultParser.GetResult(lastReceivedPacket.Packet);
-                        ConnectionResult = result;
                         // A rejected connect key is reported as key validation.
                         if (ConnectionResult == ConnectResultCode.KeyValidationFailed)
                         {
@@ -637,12 +636,10 @@ namespace ControllerTools.Communication
             packetFormatter.CreatePacket(connection.Address);
             // NOTE: do NOT erase sector 0, we must keep the bootloader in it's location in case there is a programming error
             // erase sector 4 (Main App) and sector 5 (storage)
-            packetFormatter.AddData(new byte[] { 4, 5 });
+            packetFormatter.AddData(new byte[] { DeviceConstants.ApplicationSector1, DeviceConstants.ApplicationSector2 });
             packetFormatter.CompletePacket();
             reprogrammingPacketFilterType.Clear();
-            // The erase reply is matched by the raw type number 5 and not by a named PacketType
-            // value.
-            reprogrammingPacketFilterType.Add(5);
+            reprogrammingPacketFilterType.Add(PacketType.SectorEraseResponse);
 
             if (connection.Send(packetFormatter.Packet))
             {
@@ -651,10 +648,10 @@ namespace ControllerTools.Communication
                 {
                     reprogrammingPacketFilterType.Clear();
                     receiveEvent.Reset();
-                    if (lastReceivedPacket.Packet.Type == 5)
+                    if (lastReceivedPacket.Packet.Type == PacketType.SectorEraseResponse)
                     {
                         EraseSectorResultCode result =
-                            (EraseSectorResultCode)SectorEraseResultParser.GetResult(lastReceivedPacket.Packet);
+                            SectorEraseResultParser.GetResult(lastReceivedPacket.Packet);
                         if (result != EraseSectorResultCode.Success)
                         {
                             Log.Error("Erase sector failed with result " + result.ToString());
@@ -868,11 +865,11 @@ namespace ControllerTools.Communication
         private readonly uint MinimumProgramDataRecordLength = 16;
         private readonly uint MaximumProgramDataRecordLength = 248;
 
-        private const int HexStatusSuccess = 0;
+        private const int HexStatusSuccess = IntelHex.HEX_STATUS_OK;
         /// <summary>
         /// Reader status values compared against IntelHex.Status.
         /// </summary>
-        private const int HexStatusNoInput = -5;
+        private const int HexStatusNoInput = IntelHex.HEX_STATUS_NO_RECORD;
     }
 
     public static class HexRecordExtensions
@@ -882,10 +879,10 @@ namespace ControllerTools.Communication
         /// </summary>
         /// <param name="record">Hex file data structure that was parsed by IntelHex.cs</param>
         /// <returns></returns>
-        public static bool IsEmptyDataRecord(this LibGIS.Net.IntelHexStructure record)
+        public static bool IsEmptyDataRecord(this IntelHexStructure record)
         {
             // Non-data records are never reported as empty.
-            if (record.type != LibGIS.Net.IntelHex.DATA_REC)
+            if (record.type != IntelHex.DATA_REC)
             {
                 return false;
             }

@@ -6,22 +6,18 @@ using ControllerTools.Common.Parameters;
 
 using NLog;
 
-using Timer = System.Timers.Timer;
-using System.Timers;
-using System.Threading;
-
 namespace ControllerTools.Communication
 {
     public partial class SlaveDeviceConnection
         : IDeviceConnection
     {
-         private static readonly NLog.Logger Log = NLog.LogManager.GetLogger("SlaveDeviceConnection");
+        private static readonly Logger Log = LogManager.GetLogger("SlaveDeviceConnection");
 
         #region IDeviceConnection Implementation
 
         /// <summary>
         /// Filled with a fresh instance at construction, then updated in place whenever a
-        /// multi-frame read response from this address arrives.
+        /// device info response from this address arrives.
         /// </summary>
         public PelsalixController ControllerInformation
         {
@@ -117,7 +113,7 @@ namespace ControllerTools.Communication
             PacketReceivedEventArgs args = new PacketReceivedEventArgs(receivedPacket);
             
             //Process if this is a device information response
-            if (receivedPacket.Packet.SourceAddress == Address && receivedPacket.Packet.Type == (uint)ControllerTools.Common.Device.PacketType.DeviceInfoResponse)
+            if (receivedPacket.Packet.SourceAddress == Address && receivedPacket.Packet.Type == PacketType.DeviceInfoResponse)
             {
                 Log.Debug("Slave {0} processing DeviceInfoResponse", Address);
                 ControllerInformation.SerialNumber = DeviceInfoUnpacker.GetSerialNumber(receivedPacket.Packet);

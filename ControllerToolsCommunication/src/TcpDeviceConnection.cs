@@ -72,7 +72,7 @@ namespace ControllerTools.Communication
         /// A <see cref="CircularBuffer"/> that stores data as it comes in on the wire.  This
         /// circular buffer has a capacity of 4000 bytes created with its constructor.
         /// </summary>
-        private CircularBuffer ReceiveQueue = new CircularBuffer((ushort)4000);
+        private CircularBuffer ReceiveQueue = new CircularBuffer(4000);
 
         /// <summary>
         /// IP Address
@@ -229,7 +229,7 @@ namespace ControllerTools.Communication
             if (this._socket.Connected == false)
                 return false;
 
-            PacketLog.Debug<int, string>("Sending data: Length {0}, Data {1}", data.Length, BitConverter.ToString(data, 0, data.Length).Replace("-", " "));
+            PacketLog.Debug("Sending data: Length {0}, Data {1}", data.Length, BitConverter.ToString(data, 0, data.Length).Replace("-", " "));
 
             try
             {
@@ -405,8 +405,8 @@ namespace ControllerTools.Communication
         }
 
         /// <summary>
-        /// Handles a packet addressed to this connection.  If the packet is a platform packet from
-        /// the master address, the controller information is updated from it.  The packet is then
+        /// Handles a packet addressed to this connection.  If the packet is a device info response
+        /// from the master address, the controller information is updated from it.  The packet is then
         /// passed on through the <see cref="PacketReceived"/> event.
         /// </summary>
         /// <param name="packet">A <see cref="ReceivedPacket"/> received on the wire.</param>
@@ -417,9 +417,9 @@ namespace ControllerTools.Communication
                 throw new ArgumentNullException("packet");
             }
 
-            // Controller identity is refreshed only from Platform-type packets whose source is the
+            // Controller identity is refreshed only from device info responses whose source is the
             // master address. All other packets pass straight to PacketReceived unchanged.
-            if (packet.Packet.SourceAddress == Address && packet.Packet.Type == (byte)PacketType.DeviceInfoResponse)
+            if (packet.Packet.SourceAddress == Address && packet.Packet.Type == PacketType.DeviceInfoResponse)
             {
                 ControllerInformation.SlaveAddress = Address;
                 ControllerInformation.SerialNumber = DeviceInfoUnpacker.GetSerialNumber(packet.Packet);
@@ -546,10 +546,10 @@ namespace ControllerTools.Communication
                 }
 
                 // Parse the packet from the incoming data in the buffer, if we have enough to make one.
-                if (this.ReceiveQueue.Count >= 6)
+                if (this.ReceiveQueue.Count >= Packet.HeaderSize)
                 {
                     ushort packetLength = 0;
-                    var tempBytes = this.ReceiveQueue.Peek(6);
+                    var tempBytes = this.ReceiveQueue.Peek(Packet.HeaderSize);
 
                     // Validate reads only the 6-byte header and sets packetLength to the full
                     // packet size. On a bad header exactly one byte is dropped, so the next poll
@@ -648,10 +648,10 @@ namespace ControllerTools.Communication
         /// <summary>
         /// Raises the unrouted packet event for a received packet that matched no registered filter.
         /// </summary>
-        /// <param name="recievedPacket">The packet that is being redirected.</param>
-        private void ProcessUnroutedPacket(ReceivedPacket recievedPacket)
+        /// <param name="receivedPacket">The packet that is being redirected.</param>
+        private void ProcessUnroutedPacket(ReceivedPacket receivedPacket)
         {
-            this.UnroutedPacketReceived?.Invoke(this, new PacketReceivedEventArgs(recievedPacket));
+            this.UnroutedPacketReceived?.Invoke(this, new PacketReceivedEventArgs(receivedPacket));
         }
     }
 }

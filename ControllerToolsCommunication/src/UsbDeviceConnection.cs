@@ -16,13 +16,13 @@ namespace ControllerTools.Communication
 	/// </summary>
 	public class UsbDeviceConnection : IDeviceConnection
 	{
-		private static readonly NLog.Logger Log = NLog.LogManager.GetLogger("UsbSerialDeviceConnection");
-		private static readonly NLog.Logger PacketLog = LogManager.GetLogger("USB");
+		private static readonly Logger Log = LogManager.GetLogger("UsbSerialDeviceConnection");
+		private static readonly Logger PacketLog = LogManager.GetLogger("USB");
 
-		private const ushort MinimumPacketSize = 6;
+		private const ushort MinimumPacketSize = Packet.HeaderSize;
 		private const int LogPacketType = 6;
-		private const int DeviceInfoPacketType = 7;
-		private const int DebugPacketType = 37;
+		private const int DeviceInfoPacketType = PacketType.DeviceInfoResponse;
+		private const int DebugPacketType = PacketType.DebugMessage;
 
 		private readonly FTDI deviceConnection;
 
@@ -46,11 +46,11 @@ namespace ControllerTools.Communication
 		/// </summary>
 		private Dictionary<IPacketFilter, IDeviceConnection> filters;
 
-		public UsbDeviceConnection(FTD2XX_NET.FTDI deviceConnection)
+		public UsbDeviceConnection(FTDI deviceConnection)
 		{
 			this.ControllerInformation = new PelsalixController();
 		    this.deviceConnection = deviceConnection;
-			this.lastStatus = FTD2XX_NET.FTDI.FT_STATUS.FT_OK;
+			this.lastStatus = FTDI.FT_STATUS.FT_OK;
 			this.receiver = new System.ComponentModel.BackgroundWorker{WorkerSupportsCancellation = true};
 			filters = new Dictionary<IPacketFilter, IDeviceConnection>();
 		}
@@ -114,7 +114,7 @@ namespace ControllerTools.Communication
 					// Eight data bits, two stop bits, parity argument 1; the baud rate must
 					// succeed first or this step is skipped.
 					this.lastStatus = this.deviceConnection.SetDataCharacteristics(8, 2, 1);
-					return this.lastStatus == FTD2XX_NET.FTDI.FT_STATUS.FT_OK;
+					return this.lastStatus == FTDI.FT_STATUS.FT_OK;
 				}
 			}
 			return false;
@@ -152,12 +152,11 @@ namespace ControllerTools.Communication
             PacketLog.Debug("Sending packet {0}", data.ToString());
             var dataSegment = data.GetCompletePortion();
             uint count = 0;
-            var byteSeg = new StringBuilder();
             // Only the complete portion of the packet's segment is written, not the whole backing
             // array.
             var status = this.deviceConnection.Write(dataSegment.Array, dataSegment.Count, ref count);
             this.lastStatus = status;
-            return status == FTD2XX_NET.FTDI.FT_STATUS.FT_OK;
+            return status == FTDI.FT_STATUS.FT_OK;
         }
 
         public void StartReceiver()
@@ -227,29 +226,29 @@ namespace ControllerTools.Communication
 		/// </summary>
 		private void receiver_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
 		{
-			uint x = 0;
+			uint byteCount = 0;
 			Log.Debug(MethodBase.GetCurrentMethod().Name);
             UInt16 packetSize = 0;
 
             while(!this.receiver.CancellationPending)
             {
                 //get pending byte count
-                x = 0;
-                lastStatus = this.deviceConnection.GetRxBytesAvailable(ref x);
-                if (lastStatus == FTDI.FT_STATUS.FT_OK && x != 0)
+                byteCount = 0;
+                lastStatus = this.deviceConnection.GetRxBytesAvailable(ref byteCount);
+                if (lastStatus == FTDI.FT_STATUS.FT_OK && byteCount != 0)
                 {
-                    Log.Debug("FTDI device has {0} bytes available.", x );
+                    Log.Debug("FTDI device has {0} bytes available.", byteCount );
                     //only request as many bytes as can be accounted for
-                    x = Math.Min(x, this.receiveQueue.Available);
+                    byteCount = Math.Min(byteCount, this.receiveQueue.Available);
                     //move bytes to the internal buffer
-                    byte[] incREcBuf = new byte[receiveQueue.Capacity];
+                    byte[] receiveBuffer = new byte[receiveQueue.Capacity];
                     // The same variable is the requested count and receives the count actually
                     // read.
-                    lastStatus = this.deviceConnection.Read(incREcBuf, x, ref x);
+                    lastStatus = this.deviceConnection.Read(receiveBuffer, byteCount, ref byteCount);
                     if (lastStatus == FTDI.FT_STATUS.FT_OK)
                     {
-                        Log.Debug("Adding {0} bytes to the receive queue.", x);
-                        receiveQueue.AddRange(incREcBuf, (UInt16)x);
+                        Log.Debug("Adding {0} bytes to the receive queue.", byteCount);
+                        receiveQueue.AddRange(receiveBuffer, (UInt16)byteCount);
                     }
                     else  //Failed to read from device             
                     {
@@ -386,8 +385,6 @@ namespace ControllerTools.Communication
                         debugString = debugString.Substring(stringIndex);
                 }
 
-                var debugBytes = Encoding.ASCII.GetBytes(debugString);
-                debugString = Encoding.ASCII.GetString(debugBytes);
                 PacketLog.Trace("Received debug string {0}", debugString);
 
 				this.discardedBytes.Clear(); //clear the discarded bytes for next time
@@ -405,9 +402,9 @@ namespace ControllerTools.Communication
                 this.discardedBytes.Add(discardedByte);
         }
 
-        private void ProcessUnroutedPacket(ReceivedPacket recievedPacket)
+        private void ProcessUnroutedPacket(ReceivedPacket receivedPacket)
         {
-            UnroutedPacketReceived?.Invoke(this, new PacketReceivedEventArgs(recievedPacket));
+            UnroutedPacketReceived?.Invoke(this, new PacketReceivedEventArgs(receivedPacket));
         }
 
 
