@@ -7,7 +7,7 @@ namespace ProtogenPortable
 {
 	public class KmlShrink
 	{
-		static readonly NLog.Logger Log = LogManager.GetLogger("KmlShrink");
+		static readonly Logger Log = LogManager.GetLogger("KmlShrink");
 
 		/// <summary> Reduces the number of points in an array by eliminating what is 
 		/// considered to be redundant data </summary>

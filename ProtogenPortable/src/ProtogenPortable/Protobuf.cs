@@ -306,10 +306,10 @@ namespace ProtogenPortable
                 // of 100 it is 50*70/100 + 30 = 65.
                 ProgressChanged.Invoke("Generating CSV...", entry_index*70/data.Count + percentFindingParameters);
                 entry_index++;
-                //This algorithm assumes that date and time will occur consecutevly, fix is provided.
+                //This algorithm assumes that date and time will occur consecutively, fix is provided.
 
                 //Get time and date for this entry
-                var _miliseconds = WriteEntrySpecifcCsvColumns(csv, ref currentTime, ref initMillisecondOffset, entry);
+                var milliseconds = WriteEntrySpecificCsvColumns(csv, ref currentTime, ref initMillisecondOffset, entry);
 
                 //Check for overflow situation
                 if (entry.millisecond_offset < currMillisecondOffset)
@@ -386,10 +386,10 @@ namespace ProtogenPortable
         static int longitudeIndex = 1;
         static int speedOverGroundIndex = 2;
 
-        private static uint? WriteEntrySpecifcCsvColumns(CsvWriter csv, ref DateTime currentTime,
+        private static uint? WriteEntrySpecificCsvColumns(CsvWriter csv, ref DateTime currentTime,
             ref uint? initMillisecondOffset, datalogging.DataLogEntry entry)
         {
-            uint? _miliseconds;
+            uint? milliseconds;
             if (entry.date != null && entry.time != null) //If there is a new date and time
             {
                 // Unpacks the layout PrependDateTime writes: year from bit 9 up, month minus one
@@ -403,15 +403,15 @@ namespace ProtogenPortable
             }
             // Offsets are relative to the entry that last carried a date and time; before any such
             // entry, initMillisecondOffset stays 0 and currentTime is the default DateTime.
-            _miliseconds = entry.millisecond_offset - initMillisecondOffset;
+            milliseconds = entry.millisecond_offset - initMillisecondOffset;
             // Trims currentTime to whole seconds before the offset is added, so the sub-second
             // part of each row comes only from the millisecond offset.
             currentTime = currentTime.AddTicks(-(currentTime.Ticks % TimeSpan.TicksPerSecond)); //Make sure the time varies by whole milliseconds
-            var newDateTime = currentTime.AddMilliseconds(Convert.ToDouble(_miliseconds));
+            var newDateTime = currentTime.AddMilliseconds(Convert.ToDouble(milliseconds));
             csv.WriteField(newDateTime.ToShortDateString());
             csv.WriteField(newDateTime.ToString("HH:mm:ss.fff")); // Date,Time and Uptime are the same for each parameter
             csv.WriteField(entry.millisecond_offset);
-            return _miliseconds;
+            return milliseconds;
         }
 
         private static void WriteCsvHeader(List<ParameterMap> allParams, CsvWriter csv)
@@ -423,7 +423,7 @@ namespace ProtogenPortable
             csv.WriteField("Uptime [ms]");
             foreach (var parameter in allParams)
             {
-                if (string.IsNullOrEmpty((string)parameter.name))
+                if (string.IsNullOrEmpty(parameter.name))
                 {
                     csv.WriteField("ParamID: " + parameter.paramID);
                 }
@@ -630,7 +630,7 @@ namespace ProtogenPortable
             List<ParameterMap> columnMap = new List<ParameterMap>();
 
             // Raw latitude and longitude values are multiplied by 1e-16 to get the coordinates.
-            double latitudeScale = 1e-16;
+            double coordinateScale = 1e-16;
 
             foreach (var entry in dataBuffer)
             {
@@ -641,7 +641,7 @@ namespace ProtogenPortable
                     int year = (int)entry.date >> 9;
                     int month = (((int)entry.date >> 5) & 0xF) + 1;
                     int day = (int)entry.date & 0x1F;
-                    var timeSpan = System.TimeSpan.FromMilliseconds(Convert.ToDouble(entry.time));
+                    var timeSpan = TimeSpan.FromMilliseconds(Convert.ToDouble(entry.time));
                     currentTime = new DateTime(year, month, day, timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, timeSpan.Milliseconds);
                     initMillisecondOffset = entry.millisecond_offset;
                     Log.Info("File: {0}  Time Stamp: {1},{2}", filePathOnDevice, currentTime.ToShortDateString(), currentTime.ToLongTimeString());
@@ -667,12 +667,12 @@ namespace ProtogenPortable
                         //Create column map with index  / column id pairs
                         for (int i = 0; i < entry.parameters.Count; ++i)
                         {
-                            var paramID = new ParameterMap()
+                            var columnEntry = new ParameterMap()
                             {
                                 column = i,
                                 paramID = entry.parameters.ElementAt(i).paramID
                             };
-                            columnMap.Add(paramID);
+                            columnMap.Add(columnEntry);
                         }
                     }
 
@@ -730,7 +730,7 @@ namespace ProtogenPortable
                     Point point = new Point();
                     // Assumes every entry holds latitude and longitude as s64 values at the
                     // recorded indexes; ElementAt or .Value throws otherwise.
-                    point.Coordinate = new Vector(entry.parameters.ElementAt(latitudeIndex).s64_value.Value * latitudeScale, entry.parameters.ElementAt(longitudeIndex).s64_value.Value * latitudeScale);
+                    point.Coordinate = new Vector(entry.parameters.ElementAt(latitudeIndex).s64_value.Value * coordinateScale, entry.parameters.ElementAt(longitudeIndex).s64_value.Value * coordinateScale);
                     points.coordinates.Add(point);
                     points.time.Add(newDateTime.ToShortDateString() + " " + newDateTime.ToLongTimeString());
                     points.speed.Add(entry.parameters.ElementAt(speedOverGroundIndex).u32_value);
@@ -769,10 +769,9 @@ namespace ProtogenPortable
             }
             if ("KML" == format || "BOTH" == format)
             {
-                KmlPoints shrunkpoints = new KmlPoints();
                 // Points closer than 0.00001 to the line between their neighbours are dropped
                 // before segmenting.
-                shrunkpoints = KmlShrink.DouglasPeuckerReduction(points, (double)minLatDelta);
+                KmlPoints shrunkpoints = KmlShrink.DouglasPeuckerReduction(points, minLatDelta);
                 KmlPoints pointsSegment = new KmlPoints();
 
                 for (int pointcount = 0, index = 0; index < shrunkpoints.coordinates.Count; index++)
