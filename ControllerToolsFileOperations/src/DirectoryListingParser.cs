@@ -203,7 +203,7 @@ namespace ControllerTools.FileOperations
             }
 
             // Confirm the packet is the expected type
-            if (packet.Type != (byte)PacketType.FileOperationResponse)
+            if (packet.Type != PacketType.FileOperationResponse)
             {
                 // GetResultCode throws for any packet type other than a response, so
                 // GetDirectoryListing throws here as well for a non-null command packet.

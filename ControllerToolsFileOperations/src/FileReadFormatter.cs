@@ -40,7 +40,7 @@ namespace ControllerTools.FileOperations
         public override void CreatePacket(byte address)
         {
             // Set the packet to our standard packet
-            Packet = new Packet((byte)PacketType.FileRead);
+            Packet = new Packet(PacketType.FileRead);
 
             // Initialize the packet header
             Packet.InitializeHeader(address);

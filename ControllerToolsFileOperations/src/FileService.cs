@@ -49,9 +49,9 @@ namespace ControllerTools.FileOperations
         private IDeviceConnection connection;
 
         /// <summary>
-        /// The last recieved packet.
+        /// The last received packet.
         /// </summary>
-        private ReceivedPacket lastRecievedPacket;
+        private ReceivedPacket lastReceivedPacket;
 
         /// <summary>
         /// The file operation.
@@ -127,7 +127,7 @@ namespace ControllerTools.FileOperations
             BackgroundWorker worker = sender as BackgroundWorker;
 
             // Stays OpenFileRead for the whole transfer, so the open, read-data and close
-            // responses all pass the receive filter as type 21 or 25. Setting it before the first
+            // responses all pass the receive filter as a file operation or file read response. Setting it before the first
             // request keeps the open response from being dropped.
             this.fileOperation = FileOperation.OpenFileRead;
 
@@ -348,7 +348,7 @@ namespace ControllerTools.FileOperations
 
             if (this.TransmitPacket(removeFileRequest.Packet))
             {
-                returnList = this.lastRecievedPacket.Packet.GetPayload();
+                returnList = this.lastReceivedPacket.Packet.GetPayload();
                 // Status byte 0 means the device accepted the removal. A send failure or timeout
                 // returns false.
                 result = returnList[0] == 0;
@@ -389,13 +389,13 @@ namespace ControllerTools.FileOperations
                 // timeout ends the loop and returns the entries gathered so far, never null.
                 if (this.TransmitPacket(listRequest.Packet))
                 {
-                    returnList = this.lastRecievedPacket.Packet.GetPayload();
+                    returnList = this.lastReceivedPacket.Packet.GetPayload();
                     // 0x00 marks the last listing packet and 0x07 means more follow. Any other
                     // status adds nothing and ends the loop.
-                    if (returnList[0] == 0x00 || returnList[0] == 0x07)
+                    if (returnList[0] == (byte)FileOperationResultCode.Success || returnList[0] == (byte)FileOperationResultCode.FileListingNotComplete)
                     {
                         resultFileInformation = DirectoryListingParser.GetDirectoryListing(
-                            this.lastRecievedPacket.Packet);
+                            this.lastReceivedPacket.Packet);
 
                         // A null parse result counts as failure and stops further requests.
                         if (resultFileInformation != null)
@@ -406,7 +406,7 @@ namespace ControllerTools.FileOperations
                     }
 
                     // make one more request if the byte received has the flag = 7 (DIR_MPC_FILEMANAGER_MOREFILES)
-                    queryForMore = returnList[0] == 0x07;
+                    queryForMore = returnList[0] == (byte)FileOperationResultCode.FileListingNotComplete;
                 }
             }
             while (operationStatus && queryForMore);
@@ -465,29 +465,27 @@ namespace ControllerTools.FileOperations
             if (device == this.connection)
             {
                 // filter the packets for the file service types only
-                // 21 = file deletion response
-                removeFileOp = FileOperation.RemoveFile == this.fileOperation && 21 == packetType;
+                // file deletion response
+                removeFileOp = FileOperation.RemoveFile == this.fileOperation && PacketType.FileOperationResponse == packetType;
 
-                // 21 = directory listing response
-                listFileOp = this.fileOperation == FileOperation.DirectoryListing && 21 == packetType;
+                // directory listing response
+                listFileOp = this.fileOperation == FileOperation.DirectoryListing && PacketType.FileOperationResponse == packetType;
 
-                // for open response, filtering the 21 response by the currently active command is required
-                // 23 = file open write response
-                // 25 = file open read response
-                openForWriteOp = FileOperation.OpenFileWrite == this.fileOperation && (21 == packetType || 23 == packetType);
+                // for open response, filtering the file operation response by the currently active command is required
+                openForWriteOp = FileOperation.OpenFileWrite == this.fileOperation && (PacketType.FileOperationResponse == packetType || PacketType.FileWriteResponse == packetType);
 
-                // the open read response needs a 25 as well
-                openForReadOp = FileOperation.OpenFileRead == this.fileOperation && (21 == packetType || 25 == packetType);
+                // the open read response needs a file read response as well
+                openForReadOp = FileOperation.OpenFileRead == this.fileOperation && (PacketType.FileOperationResponse == packetType || PacketType.FileReadResponse == packetType);
 
-                // Type 21 is shared by several replies, so only the current file operation decides
+                // The file operation response is shared by several replies, so only the current file operation decides
                 // which request it answers. Other packet types are ignored, and the waiter keeps
                 // waiting until the timeout.
                 if (removeFileOp || listFileOp || openForWriteOp || openForReadOp)
                 {
                     // The packet is stored before the event is set, so the waiting thread finds it
                     // once Wait returns true.
-                    this.lastRecievedPacket = packetReceivedEventArgs.ReceivedPacket;
-                    if (this.lastRecievedPacket != null)
+                    this.lastReceivedPacket = packetReceivedEventArgs.ReceivedPacket;
+                    if (this.lastReceivedPacket != null)
                     {
                         this.receiveEvent.Set();
                     }
@@ -510,7 +508,7 @@ namespace ControllerTools.FileOperations
 
             // Clearing the last packet and resetting the event before sending keeps a response
             // left over from an earlier request from being taken as the answer to this one.
-            this.lastRecievedPacket = null;
+            this.lastReceivedPacket = null;
 
             this.receiveEvent.Reset();
 
@@ -522,7 +520,7 @@ namespace ControllerTools.FileOperations
                 // cleared elsewhere.
                 if (this.receiveEvent.Wait(this.OperationTimeout))
                 {
-                    if (this.lastRecievedPacket != null)
+                    if (this.lastReceivedPacket != null)
                     {
                         result = true;
                     }
@@ -568,7 +566,7 @@ namespace ControllerTools.FileOperations
             if (this.TransmitPacket(openFileReadRequest.Packet))
             {
                 // process the results, should be ok to cast here
-                returnList = this.lastRecievedPacket.Packet.GetPayload();
+                returnList = this.lastReceivedPacket.Packet.GetPayload();
                 result = returnList[0] == 0; //// 0 = success, anything else is false
             }
 
@@ -603,7 +601,7 @@ namespace ControllerTools.FileOperations
             if (this.TransmitPacket(openFileWriteRequest.Packet))
             {
                 // process the results, should be ok to cast here
-                returnList = this.lastRecievedPacket.Packet.GetPayload();
+                returnList = this.lastReceivedPacket.Packet.GetPayload();
                 result = returnList[0] == 0; //// 0 = success, anything else is false
             }
 
@@ -629,7 +627,7 @@ namespace ControllerTools.FileOperations
 
             if (this.TransmitPacket(readFileRequest.Packet))
             {
-                ArraySegment<byte> returnPayload = this.lastRecievedPacket.Packet.GetPayload();
+                ArraySegment<byte> returnPayload = this.lastReceivedPacket.Packet.GetPayload();
                 // The cast indexes the segment relative to its Offset, so this reads the status
                 // byte and not the start of the backing array.
                 if (((IList<byte>)returnPayload)[0] == 0)
@@ -674,7 +672,7 @@ namespace ControllerTools.FileOperations
             if (this.TransmitPacket(writeFileRequest.Packet))
             {
                 // process the results, should be ok to cast here
-                returnList = this.lastRecievedPacket.Packet.GetPayload();
+                returnList = this.lastReceivedPacket.Packet.GetPayload();
                 result = returnList[0] == 0; //// 0 = success, anything else is false
             }
 
@@ -704,7 +702,7 @@ namespace ControllerTools.FileOperations
             if (this.TransmitPacket(closeRequest.Packet))
             {
                 // process the results, should be ok to cast here
-                returnList = this.lastRecievedPacket.Packet.GetPayload();
+                returnList = this.lastReceivedPacket.Packet.GetPayload();
                 result = returnList[0] == 0; //// 0 = success, anything else is false
             }
 

@@ -23,7 +23,7 @@ namespace ControllerTools.FileOperations
         public override void CreatePacket(byte address)
         {
             // Set the packet to our standard packet
-            Packet = new Packet((byte)PacketType.FileWrite);
+            Packet = new Packet(PacketType.FileWrite);
 
             // Initialize the packet header
             Packet.InitializeHeader(address);

@@ -28,7 +28,7 @@ namespace ControllerTools.FileOperations
         public override void CreatePacket(byte address)
         {
             // Set the packet to our standard packet
-            Packet = new Packet((byte)PacketType.FileOperation);
+            Packet = new Packet(PacketType.FileOperation);
 
             // Initialize the packet header
             Packet.InitializeHeader(address);

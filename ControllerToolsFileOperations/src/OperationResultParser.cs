@@ -75,7 +75,7 @@ namespace ControllerTools.FileOperations
             }
 
             // Confirm the packet is the expected type
-            if (packet.Type != (byte)PacketType.FileOperationResponse)
+            if (packet.Type != PacketType.FileOperationResponse)
             {
                 // Only response packets carry a result code, so command, data or initiate packets
                 // are rejected.

@@ -22,10 +22,10 @@ namespace ControllerTools.Parameters
                 throw new ArgumentNullException("parameter", "Null invalid value, expecting instance of the ControllerParameter");
             }
 
-            _writer.WriteStartElement("parameter");
-            var s = parameter.ExportValue();
-            _writer.WriteAttributeString("id", parameter.Descriptor.Id.ToString(CultureInfo.InvariantCulture));
-            _writer.WriteValue(s);            
+            _writer.WriteStartElement(ParameterAttributes.NodeName);
+            var value = parameter.ExportValue();
+            _writer.WriteAttributeString(ParameterAttributes.Id, parameter.Descriptor.Id.ToString(CultureInfo.InvariantCulture));
+            _writer.WriteValue(value);            
             _writer.WriteEndElement();
             
             return warnings;
@@ -55,13 +55,13 @@ namespace ControllerTools.Parameters
                 };
 
             _writer = XmlWriter.Create(outputFileName, xmlWriterSettings);
-            _writer.WriteStartElement("parameters");
+            _writer.WriteStartElement(ParameterRootAttributes.NodeName);
             if (!string.IsNullOrEmpty(name))
             {
-                _writer.WriteAttributeString("name", name);
+                _writer.WriteAttributeString(ParameterRootAttributes.Name, name);
             }
-            _writer.WriteAttributeString("configuration", configurationId.ToString("B"));
-            _writer.WriteAttributeString("generated", DateTime.Now.ToUniversalTime().ToString("O"));
+            _writer.WriteAttributeString(ParameterRootAttributes.Signature, configurationId.ToString("B"));
+            _writer.WriteAttributeString(ParameterRootAttributes.Generated, DateTime.Now.ToUniversalTime().ToString("O"));
         }
         
         protected virtual void Dispose(bool disposing)

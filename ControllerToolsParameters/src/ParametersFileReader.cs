@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml;
 using ControllerTools.Common;
 using NLog;
-using LogManager = NLog.LogManager;
 
 namespace ControllerTools.Parameters
 {
@@ -108,7 +107,7 @@ namespace ControllerTools.Parameters
                 return false;
             }
             
-            var list = _document.GetElementsByTagName("parameters");
+            var list = _document.GetElementsByTagName(ParameterRootAttributes.NodeName);
             
             if (list.Count == 0)
             {
@@ -116,7 +115,7 @@ namespace ControllerTools.Parameters
             }
             
             _rootNode = list[0];
-            if (_rootNode.LocalName != "parameters")
+            if (_rootNode.LocalName != ParameterRootAttributes.NodeName)
             {
                 return false;
             }
@@ -130,11 +129,11 @@ namespace ControllerTools.Parameters
             {
                 switch (attribute.LocalName)
                 {
-                    case "name":
+                    case ParameterRootAttributes.Name:
                          _header.Name = attribute.Value;
                         break;
 
-                    case "generated":
+                    case ParameterRootAttributes.Generated:
                         DateTime dt;
                         if (!DateTime.TryParse(attribute.Value, out dt))
                         {
@@ -143,7 +142,7 @@ namespace ControllerTools.Parameters
                         _header.Created = dt;
                         break;
 
-                    case "configuration":
+                    case ParameterRootAttributes.Signature:
                         Guid guid;
                         if (!Guid.TryParse(attribute.Value, out guid))
                         {
@@ -170,7 +169,7 @@ namespace ControllerTools.Parameters
             {
                 foreach (XmlElement node in _rootNode.ChildNodes.OfType<XmlElement>())
                 {
-                    if (!node.HasAttribute("id"))
+                    if (!node.HasAttribute(ParameterAttributes.Id))
                     {
                         var nodeText = string.Empty;
                         var textResult = node.OuterXml;
@@ -184,19 +183,19 @@ namespace ControllerTools.Parameters
                     
                     var txt = node.InnerText;
                     ushort id;
-                    if (!ushort.TryParse(node.Attributes["id"].Value, out id))
+                    if (!ushort.TryParse(node.Attributes[ParameterAttributes.Id].Value, out id))
                     {
-                        _messages.Add(string.Format("Failed to parse parameter id value: {0}", node.Attributes["id"].Value));
+                        _messages.Add(string.Format("Failed to parse parameter id value: {0}", node.Attributes[ParameterAttributes.Id].Value));
                         continue;
                     }
 
-                    var ifu = new ParameterFileUnit
+                    var unit = new ParameterFileUnit
                     {
                         Parameter = id, 
                         Value = txt
                     };
 
-                    _parameters.Add(ifu);
+                    _parameters.Add(unit);
                 } // foreach
             }
         }
