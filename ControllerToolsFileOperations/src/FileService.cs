@@ -127,8 +127,8 @@ namespace ControllerTools.FileOperations
             BackgroundWorker worker = sender as BackgroundWorker;
 
             // Stays OpenFileRead for the whole transfer, so the open, read-data and close
-            // responses all pass the receive filter as a file operation or file read response. Setting it before the first
-            // request keeps the open response from being dropped.
+            // responses all pass the receive filter as a file operation or file read response.
+            // Setting it before the first request keeps the open response from being dropped.
             this.fileOperation = FileOperation.OpenFileRead;
 
             // If the host file can't be created, the FileStream constructor throws first, and the
@@ -236,7 +236,7 @@ namespace ControllerTools.FileOperations
             BackgroundWorker worker = sender as BackgroundWorker;
 
             // Stays OpenFileWrite through the open, every chunk and the close, so each response
-            // passes the receive filter as type 21 or 23.
+            // passes the receive filter as a file operation or file write response.
             this.fileOperation = FileOperation.OpenFileWrite;
 
             try
@@ -342,8 +342,8 @@ namespace ControllerTools.FileOperations
 
             removeFileRequest.CompletePacket();
 
-            // Must be set before transmitting, otherwise the type 21 reply is filtered out and the
-            // request waits until the timeout.
+            // Must be set before transmitting, otherwise the file operation response is filtered out
+            // and the request waits until the timeout.
             this.fileOperation = FileOperation.RemoveFile;
 
             if (this.TransmitPacket(removeFileRequest.Packet))
